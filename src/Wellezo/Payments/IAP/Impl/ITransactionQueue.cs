@@ -1,0 +1,6 @@
+namespace Wellezo.Payments.IAP.Impl
+{
+	public interface ITransactionQueue
+	{
+	}
+}

@@ -1,0 +1,7 @@
+namespace Wellezo.Payments.IAP
+{
+	public enum InAppPurchaseStatus
+	{
+		Success
+	}
+}
