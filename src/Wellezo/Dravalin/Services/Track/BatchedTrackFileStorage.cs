@@ -1,0 +1,101 @@
+using System.Collections.Generic;
+using System.IO;
+
+namespace Wellezo.Dravalin.Services.Track
+{
+    /// <summary>
+    /// Keeps stored calls in a file, one "type TAB data" line each, so calls not yet sent survive a restart.
+    /// A batch takes every call stored before it began: EndBatch forgets those, whatever the outcome, since
+    /// the batcher keeps retried calls in memory. Calls that never reached a send, such as calls queued while
+    /// offline, are handed back by the next Init.
+    /// </summary>
+    public class BatchedTrackFileStorage : IBatchedTrackStorage
+    {
+        public event System.EventHandler<TrackCallEventArgs> OnTrackCallsLoaded;
+
+        private readonly string path;
+        private readonly ITrackCallFactory trackCallFactory;
+        private readonly object sync = new object();
+        private readonly List<KeyValuePair<long, string>> storedCalls = new List<KeyValuePair<long, string>>();
+        private readonly Dictionary<int, long> openBatches = new Dictionary<int, long>();
+        private long lastSequence;
+        private int lastBatchId;
+
+        public BatchedTrackFileStorage(string path, ITrackCallFactory trackCallFactory)
+        {
+            this.path = path;
+            this.trackCallFactory = trackCallFactory;
+        }
+
+        /// <summary>
+        /// The file is emptied before the loaded calls are handed on, so handlers may store them again.
+        /// </summary>
+        public void Init()
+        {
+            var loaded = new List<ITrackCall>();
+            lock (sync)
+            {
+                if (File.Exists(path))
+                {
+                    foreach (string line in File.ReadAllLines(path))
+                    {
+                        int tab = line.IndexOf('\t');
+                        loaded.Add(trackCallFactory.FromString(line.Substring(tab + 1), line.Substring(0, tab)));
+                    }
+                }
+                storedCalls.Clear();
+                Save();
+            }
+
+            foreach (ITrackCall call in loaded)
+            {
+                if (OnTrackCallsLoaded != null)
+                {
+                    OnTrackCallsLoaded(this, new TrackCallEventArgs(call));
+                }
+            }
+        }
+
+        public void Store(ITrackCall trackCall)
+        {
+            lock (sync)
+            {
+                storedCalls.Add(new KeyValuePair<long, string>(++lastSequence, trackCall.TrackType + "\t" + trackCall.SerializeData()));
+                Save();
+            }
+        }
+
+        public int BeginBatch()
+        {
+            lock (sync)
+            {
+                openBatches[++lastBatchId] = lastSequence;
+                return lastBatchId;
+            }
+        }
+
+        public void EndBatch(int batchId)
+        {
+            lock (sync)
+            {
+                long lastTaken;
+                if (openBatches.TryGetValue(batchId, out lastTaken))
+                {
+                    openBatches.Remove(batchId);
+                    storedCalls.RemoveAll(call => call.Key <= lastTaken);
+                    Save();
+                }
+            }
+        }
+
+        private void Save()
+        {
+            var lines = new List<string>();
+            foreach (var call in storedCalls)
+            {
+                lines.Add(call.Value);
+            }
+            File.WriteAllLines(path, lines);
+        }
+    }
+}
