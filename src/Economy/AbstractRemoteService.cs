@@ -53,5 +53,29 @@ namespace Economy
             return SERVER_REJECTED_REQUEST_CODE;
         }
 
+        /// <summary>
+        /// The game config, currencies, goods, catalog, player, track, player messages and server time.
+        /// </summary>
+        public abstract void FetchStartupData(RemoteRequestListener listener);
+
+        /// <summary>
+        /// The player (balances, inventory, expiries, their signatures, track, messages) and cohorts.
+        /// </summary>
+        public abstract void FetchPlayerDetails(RemoteRequestListener listener);
+
+        public abstract void CreateVirtualTransaction(Dictionary<string, object> transaction, RemoteRequestListener listener);
+
+        public abstract void CreateVirtualTransactions(List<object> transactions, RemoteRequestListener listener);
+
+        public abstract void CreateIAPPurchase(Dictionary<string, object> transactionData, RemoteRequestListener listener);
+
+        public abstract void FinishIAPPurchase(Dictionary<string, object> transactionData, RemoteRequestListener listener);
+
+        public abstract void FailIAPPurchase(Dictionary<string, object> transactionData, RemoteRequestListener listener);
+
+        public abstract void RecordEvents(List<object> events, RemoteRequestListener listener);
+
+        public abstract void StoreCounters(Dictionary<string, object> counters, RemoteRequestListener listener);
+
     }
 }

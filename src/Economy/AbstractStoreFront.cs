@@ -535,9 +535,9 @@ namespace Economy
                         (int)purchase.Quantity,
                         message,
                         purchase.TransactionIdentifier,
-                        purchase.ItemPrice.Value.ToString(),
-                        purchase.ItemLocalizedPrice.Value.ToString(),
-                        purchase.ItemLocalizedPrice.CurrencyCode.ToString(),
+                        purchase.ItemPrice?.Value.ToString(),
+                        purchase.ItemLocalizedPrice?.Value.ToString(),
+                        purchase.ItemLocalizedPrice?.CurrencyCode.ToString(),
                         purchase.ReceiptData,
                         null));
                     store.inProgressPurchases.Remove(purchase.TransactionIdentifier);

@@ -70,7 +70,7 @@ namespace Economy {
                     if (item.Sku.Equals(itemSku)) {
                         item.SetLocalizedPriceFromPaymentSource(price);
                     }
-                    if (item.OriginalSku.Equals(itemSku)) {
+                    if (itemSku.Equals(item.OriginalSku)) {
                         item.SetOriginalLocalizedPriceFromPaymentSource(price);
                     }
                 }
@@ -92,7 +92,7 @@ namespace Economy {
                     if (item.Sku.Equals(itemSku)) {
                         item.SetLocalizedPriceFromPaymentSource(price);
                     }
-                    if (item.OriginalSku.Equals(itemSku)) {
+                    if (itemSku.Equals(item.OriginalSku)) {
                         item.SetOriginalLocalizedPriceFromPaymentSource(price);
                     }
                 }

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 
-using Economy.Error;
-using Economy.LocalStorage;
-using Economy.RemoteService;
-
 namespace Economy {
   public sealed class EconomyTransactionManager {
     private const string LOG_TAG = "ECONOMY_TRANSACTION_MANAGER";
@@ -456,8 +452,6 @@ namespace Economy {
         TrackHelper.LogVirtualTransactionInitiated(VirtualTransactionType.General);        
       }
 
-      // The record is moved to Pending before AddTransactionToQueue, which accepts only status
-      // None, so the queue call here drops it with a warning.
       lock (transactionsLock) {
         if (!incurredTransactions.ContainsKey(transactionId)) {
           EconomyLog.w(LOG_TAG, "Could not commit transaction " + transactionId + ".  Not found in incurred transaction list");
@@ -612,7 +606,8 @@ namespace Economy {
 
     /// <summary>
     /// The record outlives the pooled transaction, which is recycled here, and is kept until it is
-    /// committed or purged.
+    /// committed or purged. A transaction made in one call (PurchaseVirtual and the like) is not
+    /// ongoing; its record is taken from the storage.
     /// </summary>
     public void TransactionIncurred(string transactionId)
     {
@@ -625,6 +620,8 @@ namespace Economy {
             incurredTransactions[transactionId] = transaction.TransactionRecord;
             EconomyTransactionPool.Recycle(transaction);
           }
+        } else {
+          incurredTransactions[transactionId] = LocalStorageFactory.GetInstance().GetTransactionRecord(transactionId);
         }
       }
     }
@@ -646,7 +643,7 @@ namespace Economy {
       }
     }
     /// <summary>
-    /// Only non-empty virtual records with status None are queued, and each id appears at most
+    /// Only non-empty virtual records with status Pending are queued, and each id appears at most
     /// once.
     /// </summary>
     public void AddTransactionToQueue(TransactionRecord transaction)
@@ -661,9 +658,7 @@ namespace Economy {
         return;
       }
 
-      // Callers move a record to Pending before queuing it, so this check sees Pending and the
-      // record is not added here.
-      if (transaction.Status != TransactionStatus.None) {
+      if (transaction.Status != TransactionStatus.Pending) {
         EconomyLog.w(LOG_TAG, "Cannot add transaction to virtual transaction queue that is not pending.");
         return;
       }

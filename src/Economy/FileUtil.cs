@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using UnityEngine;
+using MiniJSON;
 namespace Economy {
 	/// <summary>
 	/// Util class to read/save the file from local file system from both mobile and Win Editor 
@@ -336,12 +337,12 @@ namespace Economy {
         }
 
         private string EncodeString(string jsonData) {
-            // With checksums skipped, raw JSON is stored without an envelope, which DecodeString
-            // then rejects because the checksum and data fields are absent.
-            if (EconomyConfiguration.GetInstance().GameConfig.SkipLocalStorageChecksums()) {
-                return jsonData;
+            // With checksums skipped, the envelope DecodeString expects is still written, with an
+            // empty checksum.
+            string checksum = string.Empty;
+            if (!EconomyConfiguration.GetInstance().GameConfig.SkipLocalStorageChecksums()) {
+                checksum = Checksum(jsonData);
             }
-            string checksum = Checksum(jsonData);
 
             Dictionary<string, object> encodedData = new Dictionary<string, object>();
             encodedData[SerializingConstants.CHECKSUM] = checksum;

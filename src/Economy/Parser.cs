@@ -442,7 +442,7 @@ namespace Economy
 
             int checkpoint = DictionaryUtils.GetInt(transactionData, JsonFields.CHECKPOINT);
             int track = DictionaryUtils.GetInt(transactionData, JsonFields.TRACK);
-            TransactionRecord record = new TransactionRecord(id, occurredAt, TransactionStatus.Finished, null, reason, checkpoint, track);
+            TransactionRecord record = new TransactionRecord(id, occurredAt, TransactionStatus.Finished, null, reason, checkpoint, track, Snid.None, null, false, null);
             record.AdjustmentRecords = adjustments;
 
             return record;
@@ -1470,8 +1470,6 @@ namespace Economy
             }
 
 			String crypto = CheckSum(sb.ToString());
-			// GameConfig is read without a null check, so this throws if no game config has been
-			// stored.
 			if( !EconomyConfiguration.GetInstance().GameConfig.SkipChecksums() ) {
 				if( balanceSignature == null || !balanceSignature.Equals(crypto)) {
 					EconomyLog.w( LOG_TAG, "Could not parse Balances.  Incorrect Signature");

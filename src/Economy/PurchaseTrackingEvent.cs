@@ -376,9 +376,7 @@ namespace Economy
 			string totalPriceAmount = DictionaryUtils.OptString (eventXData, JsonFields.TOTAL_PRICE_AMOUNT, null);
 			string locale = DictionaryUtils.OptString (eventXData, JsonFields.LOCALE, null);
 			string localizedTotalPriceAmount = DictionaryUtils.OptString (eventXData, JsonFields.TOTAL_LOCALIZED_PRICE_AMOUNT, null);
-			// The localized currency is read from a different key than the one ToDictionary writes
-			// it under, so it does not survive a round trip.
-			string localizedTotalPriceCurrencyCode = DictionaryUtils.OptString (eventXData, JsonFields.TOTAL_LOCALIZED_PRICE_CURRENCY_CODE, null);
+			string localizedTotalPriceCurrencyCode = DictionaryUtils.OptString (eventXData, JsonFields.LOCALIZED_UNIT_PRICE_CURRENCY, null);
 			string receiptData = DictionaryUtils.OptString (eventXData, JsonFields.RECEIPT_DATA, null);
 			// The creation time is kept so a rebuilt event does not take the current time.
 			DateTime creationTime = DateUtils.DateFromISO8601( DictionaryUtils.GetString(dictionary, SerializingConstants.EVENT_CREATION_TIME) );
@@ -399,10 +397,10 @@ namespace Economy
 			Dictionary<string, int> errors = new Dictionary<string, int> ();
 			if (errorsObject != null) {
 				foreach (KeyValuePair<string, object> kvp in errorsObject) {
-					// Only values that are exactly int are kept; a tally stored as long or double
-					// is dropped.
-					if (kvp.Value is int) {
-						errors [kvp.Key] = (int)kvp.Value;
+					// Tallies are kept whether held as int or read back from JSON as long; a
+					// tally stored as double is dropped.
+					if (kvp.Value is int || kvp.Value is long) {
+						errors [kvp.Key] = Convert.ToInt32(kvp.Value);
 					}
 				}
 			}

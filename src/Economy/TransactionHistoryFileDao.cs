@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System;
+using MiniJSON;
 
 namespace Economy
 {
@@ -61,8 +62,7 @@ namespace Economy
           FileUtil.GetInstance().WipeFile(FileUtil.DatabaseType.RealTransactionHistory);
           FileUtil.GetInstance().CreateDatabase(FileUtil.DatabaseType.RealTransactionHistory);
         }
-        // The in-memory virtual records are not cleared, so a later flush with a non-empty set
-        // writes them back.
+        transactionRecords.Clear();
         transactionRecordsChanged = false;
       }
 

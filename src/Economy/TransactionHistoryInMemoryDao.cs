@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
+using MiniJSON;
 
 namespace Economy
 {
@@ -189,9 +190,10 @@ namespace Economy
                 if (this.transactionRecords.ContainsKey(transactionIdentifier))
                 {
                     this.transactionRecords[transactionIdentifier].AddAdjustment(adjustment);
+                    return true;
                 }
             }
-            return true;
+            return false;
         }
 
         /// <see cref="TransactionHistoryDataAccessObject"/>

@@ -1,0 +1,11 @@
+namespace Economy
+{
+	public enum EconomyErrorCode
+	{
+		None = 0,
+		InsufficientCurrency,
+		InsufficientGoods,
+		ServerCommunicationError,
+		ServerRejectedRequest
+	}
+}
