@@ -45,7 +45,7 @@ namespace TrackExample
 				Console.WriteLine("batch:");
 				foreach (var call in batch)
 				{
-					Console.WriteLine("  " + call.TrackType + " " + call.Data);
+					Console.WriteLine("  " + call.TrackType + " " + call.SerializeData());
 				}
 			}
 		}

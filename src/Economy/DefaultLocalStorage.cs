@@ -89,17 +89,8 @@ namespace Economy {
 			transactionHistoryInMemoryDao.SetItemPurchaseQueue(transactionHistoryFileDao.GetItemPurchaseQueue());
 			transactionHistoryInMemoryDao.SetTransactionRecords(transactionHistoryFileDao.GetTransactionRecords());
 
-			List<Currency> currencies = new List<Currency>();
-			foreach (Dictionary<string, object> dictionary in FileUtil.GetInstance().Read(FileUtil.DatabaseType.ConfigurationData)) {
-				currencies.Add(Currency.FromDictionary(dictionary));
-			}
-			configurationDataInMemoryDao.SetCurrencies(currencies);
-
-			List<Good> goods = new List<Good>();
-			foreach (Dictionary<string, object> dictionary in FileUtil.GetInstance().Read(FileUtil.DatabaseType.Goods)) {
-				goods.Add(Good.FromDictionary(dictionary));
-			}
-			goodsInMemoryDao.SetGoods(goods);
+			configurationDataInMemoryDao.SetCurrencies(FileUtil.GetInstance().Read(FileUtil.DatabaseType.ConfigurationData).ConvertAll(Currency.FromDictionary));
+			goodsInMemoryDao.SetGoods(FileUtil.GetInstance().Read(FileUtil.DatabaseType.Goods).ConvertAll(Good.FromDictionary));
 
 			Dictionary<string, object> catalog = FileUtil.GetInstance().ReadOne(FileUtil.DatabaseType.Catalog);
 			if (catalog.Count > 0) {
@@ -108,11 +99,7 @@ namespace Economy {
 				catalogInMemoryDao.WipeAll();
 			}
 
-			List<PlayerMessage> playerMessages = new List<PlayerMessage>();
-			foreach (Dictionary<string, object> dictionary in FileUtil.GetInstance().Read(FileUtil.DatabaseType.PlayerMessage)) {
-				playerMessages.Add(PlayerMessage.FromDictionary(dictionary));
-			}
-			playerMessageInMemoryDao.SetPlayerMessages(playerMessages);
+			playerMessageInMemoryDao.SetPlayerMessages(FileUtil.GetInstance().Read(FileUtil.DatabaseType.PlayerMessage).ConvertAll(PlayerMessage.FromDictionary));
 
 			// CountersCollection takes only int counters, while JSON gives back long ones.
 			Dictionary<string, object> counters = new Dictionary<string, object>();
@@ -125,9 +112,7 @@ namespace Economy {
 			}
 			countersInMemoryDao.SetCountersCollection(CountersCollection.FromDictionary(counters));
 
-			foreach (Dictionary<string, object> dictionary in FileUtil.GetInstance().Read(FileUtil.DatabaseType.EventTrackingEvent)) {
-				trackingEventsInMemoryDao.AddEventToQueue(PurchaseTrackingEvent.FromDictionary(dictionary));
-			}
+			trackingEventsInMemoryDao.AddEventsToQueue(FileUtil.GetInstance().Read(FileUtil.DatabaseType.EventTrackingEvent).ConvertAll(PurchaseTrackingEvent.FromDictionary));
 
 			userAccountInMemoryDao.SetBalances(userAccountFileDao.GetBalances());
 			userAccountInMemoryDao.SetInventory(userAccountFileDao.GetInventory());
@@ -169,11 +154,7 @@ namespace Economy {
 		#region configuration data
 		public virtual bool SetCurrencies(List<Currency> currencies) {
 			bool ret = configurationDataInMemoryDao.SetCurrencies(currencies);
-			List<Dictionary<string, object>> records = new List<Dictionary<string, object>>();
-			foreach (Currency currency in currencies) {
-				records.Add(currency.ToDictionary());
-			}
-			FileUtil.GetInstance().Write(FileUtil.DatabaseType.ConfigurationData, records);
+			FileUtil.GetInstance().Write(FileUtil.DatabaseType.ConfigurationData, currencies.ConvertAll(currency => currency.ToDictionary()));
 			return ret;
 		}
 
@@ -251,11 +232,7 @@ namespace Economy {
 		}
 
 		private void WriteGoods() {
-			List<Dictionary<string, object>> records = new List<Dictionary<string, object>>();
-			foreach (Good good in goodsInMemoryDao.GetGoods()) {
-				records.Add(good.ToDictionary());
-			}
-			FileUtil.GetInstance().Write(FileUtil.DatabaseType.Goods, records);
+			FileUtil.GetInstance().Write(FileUtil.DatabaseType.Goods, GetGoods().ConvertAll(good => good.ToDictionary()));
 		}
 		#endregion
 
@@ -332,11 +309,7 @@ namespace Economy {
 		}
 
 		private void WritePlayerMessages() {
-			List<Dictionary<string, object>> records = new List<Dictionary<string, object>>();
-			foreach (PlayerMessage playerMessage in playerMessageInMemoryDao.GetPlayerMessages()) {
-				records.Add(playerMessage.ToDictionary());
-			}
-			FileUtil.GetInstance().Write(FileUtil.DatabaseType.PlayerMessage, records);
+			FileUtil.GetInstance().Write(FileUtil.DatabaseType.PlayerMessage, GetPlayerMessages().ConvertAll(playerMessage => playerMessage.ToDictionary()));
 		}
 		#endregion
 
@@ -727,11 +700,7 @@ namespace Economy {
 		}
 
 		private void WriteEvents() {
-			List<Dictionary<string, object>> records = new List<Dictionary<string, object>>();
-			foreach (TrackingEvent trackingEvent in trackingEventsInMemoryDao.allEvents()) {
-				records.Add(trackingEvent.ToDictionary());
-			}
-			FileUtil.GetInstance().Write(FileUtil.DatabaseType.EventTrackingEvent, records);
+			FileUtil.GetInstance().Write(FileUtil.DatabaseType.EventTrackingEvent, GetAllEvents().ConvertAll(trackingEvent => trackingEvent.ToDictionary()));
 		}
 		#endregion
 	}

@@ -1,7 +1,6 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Globalization;
 
 namespace Economy
 {
@@ -156,27 +155,12 @@ namespace Economy
 		}
 
 		/// <summary>
-		/// Accepts any number (a whole price such as 10.0 comes back from JSON as a long) and numeric
-		/// text in the invariant culture.
+		/// Accepts any number (a whole price such as 10.0 comes back from JSON as a long).
 		/// </summary>
 		public static decimal OptDecimal(Dictionary<string, object> dictionary, string key, decimal defaultValue)
 		{
 			object value = Get(dictionary, key, null);
-			decimal result;
-			if (value is string)
-			{
-				return decimal.TryParse((string)value, NumberStyles.Number, CultureInfo.InvariantCulture, out result) ? result : defaultValue;
-			}
-			if (IsWholeNumber(value) || value is decimal)
-			{
-				return Convert.ToDecimal(value);
-			}
-			if (value is double || value is float)
-			{
-				double d = Convert.ToDouble(value);
-				return double.IsNaN(d) || double.IsInfinity(d) || Math.Abs(d) >= (double)decimal.MaxValue ? defaultValue : Convert.ToDecimal(d);
-			}
-			return defaultValue;
+			return IsWholeNumber(value) || value is decimal || value is double || value is float ? Convert.ToDecimal(value) : defaultValue;
 		}
 
 		public static DateTime GetDateTime(Dictionary<string, object> dictionary, string key)

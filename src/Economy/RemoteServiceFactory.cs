@@ -8,10 +8,6 @@ namespace Economy
 	{
 		private static AbstractRemoteService instance;
 
-		public RemoteServiceFactory()
-		{
-		}
-
 		public static AbstractRemoteService GetInstance()
 		{
 			if (instance == null) {

@@ -1,21 +1,15 @@
-namespace Economy {
+namespace Economy
+{
 	/// <summary>
 	/// Hands out the active store front. The platform's billing is not part of the project, so the
 	/// active store is the app-store stand-in.
 	/// </summary>
-	public class StoreFrontFactory {
+	public class StoreFrontFactory
+	{
 		private static StoreFront instance;
 
-		public StoreFrontFactory() {
-		}
-
-		/// <summary>
-		/// Gets the store front instance, created on first use.
-		/// </summary>
-		/// <returns>
-		/// The instance.
-		/// </returns>
-		public static StoreFront GetInstance() {
+		public static StoreFront GetInstance()
+		{
 			if (instance == null) {
 				instance = new AppStoreFront();
 			}

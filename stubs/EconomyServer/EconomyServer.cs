@@ -59,22 +59,20 @@ namespace Economy
 		}
 
 		/// <summary>
-		/// The data file: EconomyServer/economy-server.json under the first stubs folder found from the
-		/// running program upwards, unless set.
-		/// </summary>
-		public static string DataFilePath;
-
-		/// <summary>
 		/// Forgets every account and reads the data file again.
 		/// </summary>
 		public void Reset()
 		{
-			data = (Dictionary<string, object>)Json.Deserialize(File.ReadAllText(DataFilePath ?? FindDataFile()));
+			data = (Dictionary<string, object>)Json.Deserialize(File.ReadAllText(FindDataFile()));
 			currencyCodes = DictionaryUtils.GetStringList(DictionaryUtils.GetDictionary(data, JsonFields.VIRTUAL_CURRENCY_CONFIG), JsonFields.IDENTIFIERS);
 			accounts = new Dictionary<string, Account>();
 			messageSequence = 0;
 		}
 
+		/// <summary>
+		/// The data file: EconomyServer/economy-server.json under the first stubs folder found from the
+		/// running program upwards.
+		/// </summary>
 		private static string FindDataFile()
 		{
 			for (DirectoryInfo directory = new DirectoryInfo(AppContext.BaseDirectory); directory != null; directory = directory.Parent) {

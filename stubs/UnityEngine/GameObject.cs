@@ -8,10 +8,6 @@ namespace UnityEngine
 	{
 		private readonly List<Component> components = new List<Component>();
 
-		public GameObject() : this("New Game Object")
-		{
-		}
-
 		public GameObject(string name)
 		{
 			this.name = name;

@@ -22,13 +22,5 @@ namespace UnityEngine
 		{
 			EngineLoop.Stop(this, routine);
 		}
-
-		public void StopCoroutine(Coroutine coroutine)
-		{
-			if (coroutine != null)
-			{
-				EngineLoop.Stop(this, coroutine.routine);
-			}
-		}
 	}
 }

@@ -1,7 +1,6 @@
 // Stand-in for the Unity engine's UnityEngine.Resources and TextAsset (the engine is not available outside
 // Unity): assets are plain files under a Resources folder, loaded by path without extension.
 using System.IO;
-using System.Text;
 
 namespace UnityEngine
 {
@@ -46,11 +45,6 @@ namespace UnityEngine
 		public byte[] bytes
 		{
 			get { return data; }
-		}
-
-		public string text
-		{
-			get { return Encoding.UTF8.GetString(data); }
 		}
 	}
 }

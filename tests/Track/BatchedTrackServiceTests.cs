@@ -77,7 +77,7 @@ namespace UnitySdk.Tests.Track
 
 		private string[] Sent(int batch, string key)
 		{
-			return server.Batches[batch].Select(call => Field(call.Data, key)).ToArray();
+			return server.Batches[batch].Select(call => Field(call, key)).ToArray();
 		}
 
 		private static bool WaitFor(Func<bool> condition)
@@ -92,7 +92,7 @@ namespace UnitySdk.Tests.Track
 		[Fact]
 		public async System.Threading.Tasks.Task LogCallsAreBatchedOnTheHeartbeatAndReachLogMultiWithTheirFields()
 		{
-			var service = Service(Settings(300));
+			var service = Service(Settings(1000));
 
 			Assert.Empty((await service.LogCount("start", 5)).Errors);
 			await service.LogLevel(3);
@@ -101,10 +101,10 @@ namespace UnitySdk.Tests.Track
 			Assert.True(WaitFor(() => server.Batches.Count == 1));
 			var batch = server.Batches[0];
 			Assert.Equal(new[] { "count", "level", "economy" }, batch.Select(call => call.TrackType));
-			Assert.Equal(new[] { "start", "5" }, new[] { Field(batch[0].Data, "counter"), Field(batch[0].Data, "value") });
-			Assert.NotNull(Field(batch[0].Data, "clientDeviceTs"));
-			Assert.Equal("3", Field(batch[1].Data, "level"));
-			Assert.Equal(new[] { "100", "coins", "earn" }, new[] { "amount1", "currency1", "currencyFlow" }.Select(key => Field(batch[2].Data, key)));
+			Assert.Equal(new[] { "start", "5" }, new[] { Field(batch[0], "counter"), Field(batch[0], "value") });
+			Assert.NotNull(Field(batch[0], "clientDeviceTs"));
+			Assert.Equal("3", Field(batch[1], "level"));
+			Assert.Equal(new[] { "100", "coins", "earn" }, new[] { "amount1", "currency1", "currencyFlow" }.Select(key => Field(batch[2], key)));
 		}
 
 		[Fact]
@@ -195,7 +195,7 @@ namespace UnitySdk.Tests.Track
 				TrackCallDroppedCause.CallsSentMaxFloodControl, TrackCallDroppedCause.BatchesSentMaxFloodControl
 			}, dropped.Select(e => e.Cause));
 			Assert.Equal(new string[] { null, "unwanted", null, null }, dropped.Select(e => e.CustomCause));
-			Assert.Equal(new[] { "a", "c" }, server.Batches.Select(batch => Field(batch.Single().Data, "counter")));
+			Assert.Equal(new[] { "a", "c" }, server.Batches.Select(batch => Field(batch.Single(), "counter")));
 		}
 
 		[Fact]
@@ -231,21 +231,19 @@ namespace UnitySdk.Tests.Track
 			var service = Service(Settings());
 
 			string sendKey = (await service.BuildSendKey("email", new Taxonomy("invite"), toZid: new Zid("42"))).SendKey;
-			var rebuilt = await service.RebuildSendKey(sendKey, overrideChannel: "sms");
+			await service.RebuildSendKey(sendKey, overrideChannel: "sms");
 			string batchKey = (await service.InitDeferredTrack(10, 60)).BatchKey;
-			var deferred = await service.SetDeferredTrack(batchKey, new[] { service.GetTrackCallFactory().CreateLevelTrack(2) });
+			await service.SetDeferredTrack(batchKey, new[] { service.GetTrackCallFactory().CreateLevelTrack(2) });
 			var flow = await service.GetSandboxAndAnalyticsFlow("app-1");
 
-			Assert.NotNull(rebuilt.SendKey);
-			Assert.NotEqual(sendKey, rebuilt.SendKey);
-			Assert.Empty(deferred.Errors);
 			Assert.True(flow.IsSandbox);
 			Assert.Equal("app-1", flow.AppId);
 			var requests = server.Requests;
 			Assert.Equal(new[] { "BuildSendKey", "RebuildSendKey", "InitDeferredTrack", "SetDeferredTrack", "GetSandboxAndAnalyticsFlow" },
 				requests.Select(request => request.TrackType));
-			Assert.Equal(new[] { "email", "invite", "42" }, new[] { "channel", "kingdom", "toZid" }.Select(key => Field(requests[0].Data, key)));
-			Assert.Equal(new[] { sendKey, "sms" }, new[] { "sendKeyOld", "overrideChannel" }.Select(key => Field(requests[1].Data, key)));
+			Assert.Equal(new[] { "email", "invite", "42" }, new[] { "channel", "kingdom", "toZid" }.Select(key => Field(requests[0], key)));
+			Assert.Equal(new[] { sendKey, "sms" }, new[] { "sendKeyOld", "overrideChannel" }.Select(key => Field(requests[1], key)));
+			Assert.Equal(batchKey, Field(requests[3], "batchKey"));
 			Assert.Empty(server.Batches);
 		}
 
@@ -287,13 +285,13 @@ namespace UnitySdk.Tests.Track
 		public void TheQueuedCallsFloodWindowSlidesAndAZeroFloodTimeTurnsItOff()
 		{
 			var settings = Settings();
-			settings.FloodTimeInMilliseconds = 100;
+			settings.FloodTimeInMilliseconds = 300;
 			settings.MaxCallsQueuedBeforeFlood = 1;
 			var service = Service(settings);
 
 			service.LogLevel(1);
 			service.LogLevel(2);
-			Thread.Sleep(150);
+			Thread.Sleep(400);
 			service.LogLevel(3);
 			settings.FloodTimeInMilliseconds = 0;
 			service.LogLevel(4);

@@ -74,11 +74,6 @@ namespace Wellezo.Core.Tasks
 				queue.RemoveRange(0, count);
 			}
 
-			foreach (var job in jobs)
-			{
-				job.IsCanceled = false;
-				job.CancelReason = null;
-			}
 			if (OnBeforeBatch != null)
 			{
 				OnBeforeBatch(this, new JobBatchEventArgs<T>(jobs.AsReadOnly()));

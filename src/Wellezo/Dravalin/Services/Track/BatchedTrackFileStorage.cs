@@ -16,10 +16,8 @@ namespace Wellezo.Dravalin.Services.Track
         private readonly string path;
         private readonly ITrackCallFactory trackCallFactory;
         private readonly object sync = new object();
-        private readonly List<KeyValuePair<long, string>> storedCalls = new List<KeyValuePair<long, string>>();
-        private readonly Dictionary<int, long> openBatches = new Dictionary<int, long>();
-        private long lastSequence;
-        private int lastBatchId;
+        private readonly List<KeyValuePair<int, string>> storedCalls = new List<KeyValuePair<int, string>>();
+        private int lastSequence;
 
         public BatchedTrackFileStorage(string path, ITrackCallFactory trackCallFactory)
         {
@@ -60,17 +58,19 @@ namespace Wellezo.Dravalin.Services.Track
         {
             lock (sync)
             {
-                storedCalls.Add(new KeyValuePair<long, string>(++lastSequence, trackCall.TrackType + "\t" + trackCall.SerializeData()));
+                storedCalls.Add(new KeyValuePair<int, string>(++lastSequence, trackCall.TrackType + "\t" + trackCall.SerializeData()));
                 Save();
             }
         }
 
+        /// <summary>
+        /// The id is the sequence number of the last call stored so far.
+        /// </summary>
         public int BeginBatch()
         {
             lock (sync)
             {
-                openBatches[++lastBatchId] = lastSequence;
-                return lastBatchId;
+                return lastSequence;
             }
         }
 
@@ -78,13 +78,8 @@ namespace Wellezo.Dravalin.Services.Track
         {
             lock (sync)
             {
-                long lastTaken;
-                if (openBatches.TryGetValue(batchId, out lastTaken))
-                {
-                    openBatches.Remove(batchId);
-                    storedCalls.RemoveAll(call => call.Key <= lastTaken);
-                    Save();
-                }
+                storedCalls.RemoveAll(call => call.Key <= batchId);
+                Save();
             }
         }
 

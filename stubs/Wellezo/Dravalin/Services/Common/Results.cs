@@ -32,9 +32,11 @@ namespace Wellezo.Dravalin.Services.Common
 	/// </summary>
 	public class TrackMultiResult : Result
 	{
+		private readonly List<bool> results;
+
 		public TrackMultiResult(List<bool> results, bool isRetryable = false)
 		{
-			Results = results;
+			this.results = results;
 			IsRetryable = isRetryable;
 			for (int i = 0; i < results.Count; i++)
 			{
@@ -45,11 +47,9 @@ namespace Wellezo.Dravalin.Services.Common
 			}
 		}
 
-		public List<bool> Results { get; private set; }
-
 		public bool IsSuccessful
 		{
-			get { return !Results.Contains(false); }
+			get { return !results.Contains(false); }
 		}
 
 		public bool IsRetryable { get; private set; }

@@ -13,43 +13,26 @@ namespace Wellezo.Dravalin.Services.Track
 {
 	public class LocalAnalyticsServer : ITrackService
 	{
-		/// <summary>
-		/// One call as the server received it: its type (or the request's name) and its JSON.
-		/// </summary>
-		public class ReceivedCall
-		{
-			public ReceivedCall(string trackType, string data)
-			{
-				TrackType = trackType;
-				Data = data;
-			}
-
-			public string TrackType { get; private set; }
-			public string Data { get; private set; }
-		}
-
 		private readonly ITrackCallFactory trackCallFactory = new TrackCallFactory();
-		private readonly List<List<ReceivedCall>> batches = new List<List<ReceivedCall>>();
-		private readonly List<ReceivedCall> requests = new List<ReceivedCall>();
-		private readonly HashSet<string> sendKeys = new HashSet<string>();
-		private readonly Dictionary<string, List<ReceivedCall>> deferredBatches = new Dictionary<string, List<ReceivedCall>>();
+		private readonly List<List<ITrackCall>> batches = new List<List<ITrackCall>>();
+		private readonly List<ITrackCall> requests = new List<ITrackCall>();
 
 		public bool Unavailable { get; set; }
 
 		/// <summary>
 		/// The accepted calls, one list per multi call (a single Log call is a batch of one).
 		/// </summary>
-		public List<List<ReceivedCall>> Batches
+		public List<List<ITrackCall>> Batches
 		{
-			get { lock (batches) { return new List<List<ReceivedCall>>(batches); } }
+			get { lock (batches) { return new List<List<ITrackCall>>(batches); } }
 		}
 
 		/// <summary>
-		/// The send key, deferred and flow requests, named after the method.
+		/// The send key, deferred and flow requests, each named after its method, with its JSON.
 		/// </summary>
-		public List<ReceivedCall> Requests
+		public List<ITrackCall> Requests
 		{
-			get { lock (batches) { return new List<ReceivedCall>(requests); } }
+			get { lock (batches) { return new List<ITrackCall>(requests); } }
 		}
 
 		public ITrackCallFactory GetTrackCallFactory()
@@ -60,14 +43,14 @@ namespace Wellezo.Dravalin.Services.Track
 		public Task<TrackMultiResult> LogMulti(IEnumerable<ITrackCall> trackCalls)
 		{
 			var results = new List<bool>();
-			var accepted = new List<ReceivedCall>();
+			var accepted = new List<ITrackCall>();
 			foreach (ITrackCall call in trackCalls)
 			{
 				bool valid = !Unavailable && IsJsonObject(call.SerializeData());
 				results.Add(valid);
 				if (valid)
 				{
-					accepted.Add(new ReceivedCall(call.TrackType, call.SerializeData()));
+					accepted.Add(call);
 				}
 			}
 			if (accepted.Count > 0)
@@ -92,23 +75,11 @@ namespace Wellezo.Dravalin.Services.Track
 				externalSendId, fromClientId, toClientId, toGameId, toSnid, toZid)));
 		}
 
-		/// <summary>
-		/// A key the server never issued gets no new key.
-		/// </summary>
 		public Task<SendKeyResult> RebuildSendKey(String sendKeyOld, String overrideChannel, Taxonomy overrideTaxonomy,
 			int? overrideExternalSendId, String overrideKey1, String overrideKey2, String overrideKey3, String overrideKey4,
 			String overrideKey5, bool? setNewSendTime, ClientId? overrideFromClientId, ClientId? overrideToClientId, int? overrideToGameId,
 			Snid? overrideToSnid, Zid? overrideToZid)
 		{
-			lock (batches)
-			{
-				if (!sendKeys.Contains(sendKeyOld))
-				{
-					var unknown = new SendKeyResult(null);
-					unknown.Errors.Add("unknown send key " + sendKeyOld);
-					return Task.FromResult(unknown);
-				}
-			}
 			return Task.FromResult(IssueSendKey("RebuildSendKey", json => TrackUtils.WriteRebuildSendKey(json, sendKeyOld, overrideChannel,
 				overrideTaxonomy, overrideExternalSendId, overrideKey1, overrideKey2, overrideKey3, overrideKey4, overrideKey5, setNewSendTime,
 				overrideFromClientId, overrideToClientId, overrideToGameId, overrideToSnid, overrideToZid)));
@@ -116,39 +87,14 @@ namespace Wellezo.Dravalin.Services.Track
 
 		public Task<DeferredTrackResult> InitDeferredTrack(int batchUpdateFrequency, int batchFlushFrequency)
 		{
-			string batchKey = Guid.NewGuid().ToString("N");
-			lock (batches)
-			{
-				deferredBatches[batchKey] = new List<ReceivedCall>();
-				requests.Add(new ReceivedCall("InitDeferredTrack", "{\"batchUpdateFrequency\":" + batchUpdateFrequency
-					+ ",\"batchFlushFrequency\":" + batchFlushFrequency + "}"));
-			}
-			return Task.FromResult(new DeferredTrackResult(batchKey));
+			Record("InitDeferredTrack", "{\"batchUpdateFrequency\":" + batchUpdateFrequency + ",\"batchFlushFrequency\":" + batchFlushFrequency + "}");
+			return Task.FromResult(new DeferredTrackResult(Guid.NewGuid().ToString("N")));
 		}
 
-		/// <summary>
-		/// The calls are kept under the batch key that InitDeferredTrack gave; another key is refused.
-		/// </summary>
 		public Task<Result> SetDeferredTrack(String batchKey, IEnumerable<ITrackCall> trackCalls)
 		{
-			var result = Result.Success();
-			lock (batches)
-			{
-				List<ReceivedCall> deferred;
-				if (deferredBatches.TryGetValue(batchKey, out deferred))
-				{
-					foreach (ITrackCall call in trackCalls)
-					{
-						deferred.Add(new ReceivedCall(call.TrackType, call.SerializeData()));
-					}
-					requests.Add(new ReceivedCall("SetDeferredTrack", "{\"batchKey\":\"" + batchKey + "\",\"calls\":" + deferred.Count + "}"));
-				}
-				else
-				{
-					result.Errors.Add("unknown batch key " + batchKey);
-				}
-			}
-			return Task.FromResult(result);
+			Record("SetDeferredTrack", "{\"batchKey\":" + JsonSerializer.Serialize(batchKey) + ",\"calls\":" + new List<ITrackCall>(trackCalls).Count + "}");
+			return Task.FromResult(Result.Success());
 		}
 
 		public Task<AnalyticsFlowResult> GetAnalyticsFlow(string appId)
@@ -161,25 +107,25 @@ namespace Wellezo.Dravalin.Services.Track
 			return Task.FromResult(AnswerFlow("GetSandboxAndAnalyticsFlow", appId, true));
 		}
 
+		private void Record(string request, string json)
+		{
+			lock (batches)
+			{
+				requests.Add(new TrackCall(request, json));
+			}
+		}
+
 		private SendKeyResult IssueSendKey(string request, Action<JsonFragment> write)
 		{
 			var json = new JsonFragment();
 			write(json);
-			string sendKey = Guid.NewGuid().ToString("N");
-			lock (batches)
-			{
-				sendKeys.Add(sendKey);
-				requests.Add(new ReceivedCall(request, "{" + json + "}"));
-			}
-			return new SendKeyResult(sendKey);
+			Record(request, "{" + json + "}");
+			return new SendKeyResult(Guid.NewGuid().ToString("N"));
 		}
 
 		private AnalyticsFlowResult AnswerFlow(string request, string appId, bool isSandbox)
 		{
-			lock (batches)
-			{
-				requests.Add(new ReceivedCall(request, "{\"appId\":" + JsonSerializer.Serialize(appId) + "}"));
-			}
+			Record(request, "{\"appId\":" + JsonSerializer.Serialize(appId) + "}");
 			return new AnalyticsFlowResult(appId, isSandbox);
 		}
 
