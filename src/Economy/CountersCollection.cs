@@ -139,9 +139,8 @@ namespace Economy
         }
 
         /// <summary>
-        /// Only values typed exactly as Dictionary&lt;string, int&gt; are kept; anything else, such
-        /// as Dictionary&lt;string, object&gt; from parsed JSON, is silently dropped. A null
-        /// argument throws.
+        /// Takes counters held as Dictionary&lt;string, int&gt; and, as parsed JSON gives them,
+        /// Dictionary&lt;string, object&gt;. A null argument throws.
         /// </summary>
         public static CountersCollection FromDictionary(Dictionary<string, object> dictionary)
         {
@@ -153,6 +152,14 @@ namespace Economy
                 {
                     Dictionary<string, int> counters = (Dictionary<string, int>)dictionary[key];
                     d[key] = counters;
+                }
+                else if (dictionary[key] is Dictionary<string, object>)
+                {
+                    d[key] = new Dictionary<string, int>();
+                    foreach (KeyValuePair<string, object> counter in (Dictionary<string, object>)dictionary[key])
+                    {
+                        d[key][counter.Key] = System.Convert.ToInt32(counter.Value);
+                    }
                 }
             }
             

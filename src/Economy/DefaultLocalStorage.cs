@@ -101,16 +101,7 @@ namespace Economy {
 
 			playerMessageInMemoryDao.SetPlayerMessages(FileUtil.GetInstance().Read(FileUtil.DatabaseType.PlayerMessage).ConvertAll(PlayerMessage.FromDictionary));
 
-			// CountersCollection takes only int counters, while JSON gives back long ones.
-			Dictionary<string, object> counters = new Dictionary<string, object>();
-			foreach (KeyValuePair<string, object> day in FileUtil.GetInstance().ReadOne(FileUtil.DatabaseType.Counters)) {
-				Dictionary<string, int> dayCounters = new Dictionary<string, int>();
-				foreach (KeyValuePair<string, object> counter in (Dictionary<string, object>)day.Value) {
-					dayCounters[counter.Key] = Convert.ToInt32(counter.Value);
-				}
-				counters[day.Key] = dayCounters;
-			}
-			countersInMemoryDao.SetCountersCollection(CountersCollection.FromDictionary(counters));
+			countersInMemoryDao.SetCountersCollection(CountersCollection.FromDictionary(FileUtil.GetInstance().ReadOne(FileUtil.DatabaseType.Counters)));
 
 			trackingEventsInMemoryDao.AddEventsToQueue(FileUtil.GetInstance().Read(FileUtil.DatabaseType.EventTrackingEvent).ConvertAll(PurchaseTrackingEvent.FromDictionary));
 
