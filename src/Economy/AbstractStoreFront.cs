@@ -461,7 +461,7 @@ namespace Economy
                 // Balances are applied before the player data is stored, and both happen before
                 // the status becomes Processed. A Processed record therefore always means the
                 // server's result is already held locally.
-                EconomyTransactionManager.GetInstance().ApplyTransactionsLocally(playerData);
+                playerData = EconomyTransactionManager.GetInstance().ApplyTransactionsLocally(playerData);
                 LocalStorageFactory.GetInstance().StorePlayerData(playerData, false);
 
                 // Update the economy digest and set the status to processed
@@ -535,9 +535,9 @@ namespace Economy
                         (int)purchase.Quantity,
                         message,
                         purchase.TransactionIdentifier,
-                        purchase.ItemPrice?.Value.ToString(),
-                        purchase.ItemLocalizedPrice?.Value.ToString(),
-                        purchase.ItemLocalizedPrice?.CurrencyCode.ToString(),
+                        purchase.ItemPrice.Value.ToString(),
+                        purchase.ItemLocalizedPrice.Value.ToString(),
+                        purchase.ItemLocalizedPrice.CurrencyCode.ToString(),
                         purchase.ReceiptData,
                         null));
                     store.inProgressPurchases.Remove(purchase.TransactionIdentifier);

@@ -232,10 +232,6 @@ namespace Economy {
 			userAccountFileDao.SetCohorts(cohorts);
 			return userAccountInMemoryDao.SetCohorts(cohorts);
 		}
-
-		public List<Cohort> GetCohorts() {
-			return userAccountInMemoryDao.GetCohorts();
-		}
 		#endregion
 
 		#region Inventory
@@ -251,10 +247,6 @@ namespace Economy {
 		public virtual bool SetInventoryExpiries(Dictionary<string, DateTime> inventoryExpiries) {
 			userAccountFileDao.SetInventoryExpiries(inventoryExpiries);
 			return userAccountInMemoryDao.SetInventoryExpiries(inventoryExpiries);
-		}
-
-		public Dictionary<string, DateTime> GetInventoryExpiries() {
-			return userAccountInMemoryDao.GetInventoryExpiries();
 		}
 		#endregion
 
@@ -533,24 +525,6 @@ namespace Economy {
 			return ret;
 		}
 
-		public bool SetItemPurchasePendingApprovalInQueue(string requestId) {
-			bool ret = transactionHistoryInMemoryDao.SetItemPurchasePendingApprovalInQueue(requestId);
-			transactionHistoryFileDao.SetItemPurchaseQueue(transactionHistoryInMemoryDao.GetItemPurchaseQueue());
-			return ret;
-		}
-
-		public string GetItemVariantFromQueue(string requestId) {
-			return transactionHistoryInMemoryDao.GetItemVariantFromQueue(requestId);
-		}
-
-		public string GetTrackingIdFromQueue(string requestId) {
-			return transactionHistoryInMemoryDao.GetTrackingId(requestId);
-		}
-
-		public string GetAdditionalPropertiesFromQueue(string requestId) {
-			return transactionHistoryInMemoryDao.GetAdditionalPropertiesFromQueue(requestId);
-		}
-
 		public bool GetPurchasePendingApproval(string requestId) {
 			return transactionHistoryInMemoryDao.GetPurchasePendingApproval(requestId);
 		}
@@ -574,10 +548,6 @@ namespace Economy {
 			userAccountFileDao.SetCatalogTimestamp(dateTime);
 		}
 
-		public DateTime GetCatalogTimestamp() {
-			return userAccountInMemoryDao.GetCatalogTimestamp();
-		}
-
 		public virtual void SetGoodsTimestamp(DateTime dateTime) {
 			if (EconomyConfiguration.GetInstance().DisableGoods) {
 				return;
@@ -586,17 +556,9 @@ namespace Economy {
 			userAccountFileDao.SetGoodsTimestamp(dateTime);
 		}
 
-		public DateTime GetGoodsTimestamp() {
-			return userAccountInMemoryDao.GetGoodsTimestamp();
-		}
-
 		public virtual void SetLoginIdentification(string loginIdentification) {
 			userAccountInMemoryDao.SetLoginIdentification(loginIdentification);
 			userAccountFileDao.SetLoginIdentification(loginIdentification);
-		}
-
-		public string GetLoginIdentification() {
-			return userAccountInMemoryDao.GetLoginIdentification();
 		}
 
 		public virtual bool SetTrack(int track) {

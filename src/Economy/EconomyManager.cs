@@ -159,12 +159,18 @@ namespace Economy
 
 		public void OnAppBackground()
 		{
+			if (!hasStarted) {
+				return;
+			}
 			PeriodicTasksManager.GetInstance().DisableTasks();
 			LocalStorageFactory.GetInstance().SaveTransactionsToDisk();
 		}
 
 		public void OnAppForeground()
 		{
+			if (!hasStarted) {
+				return;
+			}
 			PeriodicTasksManager.GetInstance().ReenableTasks();
 		}
 		#endregion

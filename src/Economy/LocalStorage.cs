@@ -11,7 +11,6 @@ namespace Economy {
 		#region Init and shut down
 		bool Startup(string loginIdentification);
 		void OnDestroy();
-		void WipeAll();
 		#endregion
 
 		#region configuration data
@@ -28,7 +27,6 @@ namespace Economy {
 		#region goods
 		bool SetGoods(List<Good> goods);
 		bool AddGoods(List<Good> goods);
-		List<Good> GetGoods();
 		/// <summary>null when the code is unknown</summary>
 		Good GetGood(string goodCode);
 		#endregion
@@ -40,17 +38,10 @@ namespace Economy {
 		/// <summary>Never null; an empty catalog until one is stored</summary>
 		Catalog GetCatalog();
 		void UpdateItemsFromPaymentProvider(Dictionary<string, string> localizedNames, Dictionary<string, string> localizedDescriptions, Dictionary<string, Price> localizedPrices);
-		void UpdateItemsFromPaymentProvider(Dictionary<string, string> localizedNames, Dictionary<string, string> localizedDescriptions, Dictionary<string, string> localizedPrices);
 		#endregion
 
 		#region player account
-		bool SetCohorts(List<Cohort> cohorts);
-		List<Cohort> GetCohorts();
-		bool SetInventory(Dictionary<string, long> inventory);
 		Dictionary<string, long> GetInventory();
-		bool SetInventoryExpiries(Dictionary<string, DateTime> inventoryExpiries);
-		Dictionary<string, DateTime> GetInventoryExpiries();
-		bool SetBalances(Dictionary<string, long> balances);
 		Dictionary<string, long> GetBalances();
 		/// <summary>
 		/// Replaces balances, inventory, expiries and cohorts with the player data; with
@@ -71,12 +62,9 @@ namespace Economy {
 		bool AddRealTransactionRecord(TransactionRecord transactionRecord, bool isSet);
 		/// <summary>null when the id is unknown</summary>
 		TransactionRecord GetTransactionRecord(string transactionIdentifier);
-		bool DeleteRealTransactionRecord(string transactionIdentifier);
 		bool UpdateVirtualTransactionStatus(string transactionIdentifier, TransactionStatus status);
 		bool UpdateRealTransactionStatus(string transactionIdentifier, TransactionStatus status);
-		bool UpdateVirtualTransactionDigestAndStatus(string transactionIdentifier, string digest, TransactionStatus status);
 		bool UpdateRealTransactionDigestAndStatus(string transactionIdentifier, string digest, TransactionStatus status);
-		bool UpdateTransactionTrack(string transactionIdentifier, int track);
 		bool DeleteTransactionRecord(string transactionIdentifier);
 		bool AddAdjustmentToTransaction(string transactionIdentifier, AccountAdjustmentRecord adjustment);
 		List<TransactionRecord> GetIncurredVirtualTransactions();
@@ -96,10 +84,6 @@ namespace Economy {
 		#region purchase queue
 		/// <summary>jsonData is a JSON object (variant code, tracking id, additional properties)</summary>
 		bool AddItemPurchaseToQueue(string requestId, string jsonData);
-		bool SetItemPurchasePendingApprovalInQueue(string requestId);
-		string GetItemVariantFromQueue(string requestId);
-		string GetTrackingIdFromQueue(string requestId);
-		string GetAdditionalPropertiesFromQueue(string requestId);
 		bool GetPurchasePendingApproval(string requestId);
 		/// <summary>A null requestId deletes nothing</summary>
 		bool DeleteItemPurchaseFromQueue(string requestId);
@@ -107,11 +91,7 @@ namespace Economy {
 
 		#region misc. storage operations
 		void SetCatalogTimestamp(DateTime dateTime);
-		DateTime GetCatalogTimestamp();
 		void SetGoodsTimestamp(DateTime dateTime);
-		DateTime GetGoodsTimestamp();
-		void SetLoginIdentification(string loginIdentification);
-		string GetLoginIdentification();
 		bool SetTrack(int track);
 		int GetTrack();
 		bool SetServerTimeOffset(TimeSpan serverTimeOffset);
@@ -131,7 +111,6 @@ namespace Economy {
 		void AddEventToQueue(TrackingEvent current);
 		void UpdateEventInQueue(TrackingEvent current);
 		void DeleteEventsFromQueue(List<TrackingEvent> events);
-		void DeleteAllEvents();
 		List<TrackingEvent> GetEventsByNumber(int max);
 		List<TrackingEvent> GetAllEvents();
 		#endregion

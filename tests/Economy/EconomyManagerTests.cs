@@ -149,6 +149,10 @@ namespace UnitySdk.Tests.Economy
 				manager.ResetPeriodicSyncIntervals(1000, 3600000);
 				EngineLoop.Update();
 				Assert.Single(economy.Received);
+
+				// The listener stays on the GameObject; a pause or resume now does nothing
+				EngineLoop.SendApplicationPause(true);
+				EngineLoop.SendApplicationPause(false);
 			}
 		}
 	}

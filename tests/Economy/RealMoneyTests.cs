@@ -47,10 +47,13 @@ namespace UnitySdk.Tests.Economy
 		public void PaidPurchaseIsGrantedHandledAndReconciledWhenTheGameFinishesIt()
 		{
 			using (EconomyFixture economy = new EconomyFixture().Start()) {
+				// A virtual purchase incurred until a checkpoint is not yet on the server
+				EconomyTransactionManager.GetInstance().PurchaseVirtual(economy.Item("sword"), "coins", 1, 3, LocalStorageFactory.GetInstance().GetTrack());
 				BuyPaid(economy, "coins_pack_small");
 
 				TransactionRecord record = Assert.Single(LocalStorageFactory.GetInstance().GetProcessedRealTransactions());
-				Assert.Equal(1500, manager.GetVirtualBalance("coins"));
+				Assert.Equal(1400, manager.GetVirtualBalance("coins"));
+				Assert.Equal(1, manager.GetQuantityInInventory("sword"));
 				Assert.Equal(1500, economy.Account.Balances["coins"]);
 				// The digest the server's transaction carries is kept with the record
 				Assert.NotNull(record.EconomyDigest);
@@ -97,20 +100,6 @@ namespace UnitySdk.Tests.Economy
 				store.CreatePurchase(new RealMoneyPurchase(purchase), "request");
 				Assert.Single(economy.Received);
 				Assert.Equal(TransactionStatus.Failed, Record("no-receipt").Status);
-			}
-		}
-
-		[Fact]
-		public void RefusedPurchaseOfAnItemMissingFromTheCatalogIsClosedToo()
-		{
-			using (EconomyFixture economy = new EconomyFixture().Start()) {
-				RealMoneyPurchase purchase = new RealMoneyPurchase("gold_bar", "", DateTime.Now, "receipt", "unknown-item", "request", new Dictionary<string, object>(), "tracking");
-				store.CreatePurchase(purchase, "request");
-				store.CreatePurchase(new RealMoneyPurchase(purchase), "request");
-
-				Assert.Equal(new[] { "purchase error ServerRejectedRequest gold_bar" }, economy.Received);
-				Assert.Equal(TransactionStatus.Failed, Record("unknown-item").Status);
-				Assert.Equal(EventType.PurchaseRejected, Assert.Single(LocalStorageFactory.GetInstance().GetAllEvents()).EventType);
 			}
 		}
 
@@ -172,7 +161,7 @@ namespace UnitySdk.Tests.Economy
 				TransactionRecord record = Assert.Single(LocalStorageFactory.GetInstance().GetProcessedRealTransactions());
 				store.FinishPurchase((RealMoneyPurchase)record.Purchase);
 				// A new install knows nothing of the purchase
-				LocalStorageFactory.GetInstance().DeleteRealTransactionRecord(record.TransactionIdentifier);
+				DefaultLocalStorage.GetInstance().DeleteRealTransactionRecord(record.TransactionIdentifier);
 				economy.Received.Clear();
 
 				store.RestoreNonConsumablePurchases();

@@ -60,6 +60,17 @@ namespace UnitySdk.Tests.Economy
 			return new TransactionRecord(id, DateTime.UtcNow, TransactionStatus.Pending, purchase, "Purchase");
 		}
 
+		private static readonly string PENDING_APPROVAL = "{\"" + StoreFrontConstants.PURCHASE_PENDING_APPROVAL + "\":true}";
+
+		/// <summary>
+		/// Player data as the server sends it: the coins balance and a number of swords.
+		/// </summary>
+		private static EconomyPlayerData PlayerData(LocalStorage storage, long coins, long swords)
+		{
+			return new EconomyPlayerData(new Dictionary<string, long> { { "coins", coins } }, new Dictionary<string, long> { { "sword", swords } },
+				new List<Cohort>(), new Dictionary<string, DateTime>(), storage.GetCurrencies(), null, null, null);
+		}
+
 		private static Dictionary<string, object> Dict(params object[] pairs)
 		{
 			Dictionary<string, object> dictionary = new Dictionary<string, object>();
@@ -87,13 +98,12 @@ namespace UnitySdk.Tests.Economy
 			storage.SetCurrencies(new List<Currency> { Currency.FromDictionary(Dict("code", "coins", "singular_name", "Coin", "plural_name", "Coins")) });
 			storage.SetGoods(new List<Good> { Good.FromDictionary(Dict("code", "sword", "name", "Sword", "durable", true)) });
 			storage.SetCatalog(OneItemCatalog());
-			storage.SetBalances(new Dictionary<string, long> { { "coins", 100 } });
-			storage.SetInventory(new Dictionary<string, long> { { "sword", 2 } });
+			storage.StorePlayerData(PlayerData(storage, 100, 2), false);
 			storage.SetPlayerMessages(new List<PlayerMessage> { new PlayerMessage("msg-1", PlayerMessageType.SendMessage, DateTime.UtcNow,
 				"Hi", "Welcome", Snid.None, null, new List<AccountAdjustmentRecord>(), new List<AccountAdjustmentRecord>(), false, null) });
 			storage.AddVirtualTransactionRecord(VirtualRecord("v-1", "coins", 5), false);
 			storage.AddRealTransactionRecord(RealRecord("r-1"), false);
-			storage.AddItemPurchaseToQueue("req-1", "{\"variantCode\":\"blue\",\"tracking_id\":\"track-1\"}");
+			storage.AddItemPurchaseToQueue("req-1", PENDING_APPROVAL);
 			storage.AddCounter(new Counter("app_start", 1, DateTime.Now));
 			storage.AddEventToQueue(new PurchaseTrackingEvent("purchase-1", EventType.PurchaseSucceeded, null, null, "gem_pack", null, "sku.gems", null, null, null, 1, 1));
 			storage.SaveTransactionsToDisk();
@@ -108,8 +118,7 @@ namespace UnitySdk.Tests.Economy
 			Assert.Equal("Welcome", storage.GetPlayerMessages()[0].Message);
 			Assert.Equal("v-1", Assert.Single(storage.GetIncurredVirtualTransactions()).TransactionIdentifier);
 			Assert.Equal("r-1", Assert.Single(storage.GetPendingRealTransactions()).TransactionIdentifier);
-			Assert.Equal("blue", storage.GetItemVariantFromQueue("req-1"));
-			Assert.Equal("track-1", storage.GetTrackingIdFromQueue("req-1"));
+			Assert.Equal("true", StoreFrontFactory.GetInstance().GetAdditionalPurchaseDetails("req-1")[StoreFrontConstants.PURCHASE_PENDING_APPROVAL]);
 			Assert.Equal(1, storage.PrepareCountersForSync().Collection[DateTime.Now.ToString("yyyy-MM-dd")]["app_start"]);
 			Assert.Equal("purchase-1", ((PurchaseTrackingEvent)Assert.Single(storage.GetAllEvents())).PurchaseId);
 
@@ -130,10 +139,10 @@ namespace UnitySdk.Tests.Economy
 			WebLocalStorage web = WebLocalStorage.GetInstance();
 			web.Startup("player-1");
 			web.SetCurrencies(new List<Currency> { Currency.FromDictionary(Dict("code", "coins")) });
-			web.SetBalances(new Dictionary<string, long> { { "coins", 7 } });
+			web.StorePlayerData(PlayerData(web, 7, 0), false);
 			web.AddVirtualTransactionRecord(VirtualRecord("v-1", "coins", 5), false);
 			web.AddRealTransactionRecord(RealRecord("r-1"), false);
-			web.AddItemPurchaseToQueue("req-1", "{\"variantCode\":\"blue\"}");
+			web.AddItemPurchaseToQueue("req-1", PENDING_APPROVAL);
 			web.SaveTransactionsToDisk();
 
 			Assert.Equal(12, web.GetBalances()["coins"]);
@@ -148,7 +157,7 @@ namespace UnitySdk.Tests.Economy
 			Assert.Empty(web.GetCurrencies());
 			Assert.Null(web.GetTransactionRecord("v-1"));
 			Assert.Equal(TransactionStatus.Pending, web.GetTransactionRecord("r-1").Status);
-			Assert.Equal("blue", web.GetItemVariantFromQueue("req-1"));
+			Assert.True(web.GetPurchasePendingApproval("req-1"));
 		}
 
 		[Fact]
@@ -167,23 +176,17 @@ namespace UnitySdk.Tests.Economy
 		}
 
 		[Fact]
-		public void Wipes_WipeAllAndAnotherLoginLeaveNothingToComeBack()
+		public void Wipes_AnotherLoginLeavesNothingToComeBack()
 		{
 			LocalStorage storage = LocalStorageFactory.GetInstance();
 			storage.Startup("player-1");
 			storage.AddVirtualTransactionRecord(VirtualRecord("v-1", "coins", 5), false);
 			storage.SaveTransactionsToDisk();
-			storage.WipeAll();
-			storage.SaveTransactionsToDisk();
-			NewProcess(storage, "player-1");
-			Assert.Empty(storage.GetIncurredVirtualTransactions());
-			Assert.Empty(storage.GetBalances());
-
-			storage.SetBalances(new Dictionary<string, long> { { "coins", 9 } });
+			NewProcess(storage, "player-2");
 			storage.SaveTransactionsToDisk();
 			NewProcess(storage, "player-2");
+			Assert.Empty(storage.GetIncurredVirtualTransactions());
 			Assert.Empty(storage.GetBalances());
-			Assert.Equal("player-2", storage.GetLoginIdentification());
 		}
 
 		[Fact]
