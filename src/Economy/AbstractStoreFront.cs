@@ -344,9 +344,9 @@ namespace Economy
                     (int)purchase.Quantity,
                     "Transaction found in unrecognized state",
                     purchase.TransactionIdentifier,
-                    purchase.ItemPrice.Value.ToString(),
-                    purchase.ItemLocalizedPrice.Value.ToString(),
-                    purchase.ItemLocalizedPrice.CurrencyCode.ToString(),
+                    purchase.ItemPrice?.Value.ToString(),
+                    purchase.ItemLocalizedPrice?.Value.ToString(),
+                    purchase.ItemLocalizedPrice?.CurrencyCode.ToString(),
                     purchase.ReceiptData,
                     null));
                 inProgressPurchases.Remove(purchase.TransactionIdentifier);
@@ -418,9 +418,9 @@ namespace Economy
                         (int)purchase.Quantity,
                         "Unmatched or invalid transaction signature",
                         purchase.TransactionIdentifier,
-                        purchase.ItemPrice.Value.ToString(),
-                        purchase.ItemLocalizedPrice.Value.ToString(),
-                        purchase.ItemLocalizedPrice.CurrencyCode.ToString(),
+                        purchase.ItemPrice?.Value.ToString(),
+                        purchase.ItemLocalizedPrice?.Value.ToString(),
+                        purchase.ItemLocalizedPrice?.CurrencyCode.ToString(),
                         purchase.ReceiptData,
                         null));
                     store.inProgressPurchases.Remove(purchase.TransactionIdentifier);
@@ -447,9 +447,9 @@ namespace Economy
                         (int)purchase.Quantity,
                         "Invalid player signature",
                         purchase.TransactionIdentifier,
-                        purchase.ItemPrice.Value.ToString(),
-                        purchase.ItemLocalizedPrice.Value.ToString(),
-                        purchase.ItemLocalizedPrice.CurrencyCode.ToString(),
+                        purchase.ItemPrice?.Value.ToString(),
+                        purchase.ItemLocalizedPrice?.Value.ToString(),
+                        purchase.ItemLocalizedPrice?.CurrencyCode.ToString(),
                         purchase.ReceiptData,
                         null));
                     store.inProgressPurchases.Remove(purchase.TransactionIdentifier);
@@ -535,9 +535,9 @@ namespace Economy
                         (int)purchase.Quantity,
                         message,
                         purchase.TransactionIdentifier,
-                        purchase.ItemPrice.Value.ToString(),
-                        purchase.ItemLocalizedPrice.Value.ToString(),
-                        purchase.ItemLocalizedPrice.CurrencyCode.ToString(),
+                        purchase.ItemPrice?.Value.ToString(),
+                        purchase.ItemLocalizedPrice?.Value.ToString(),
+                        purchase.ItemLocalizedPrice?.CurrencyCode.ToString(),
                         purchase.ReceiptData,
                         null));
                     store.inProgressPurchases.Remove(purchase.TransactionIdentifier);

@@ -160,13 +160,12 @@ namespace Economy {
                 case AccountAdjustmentRecordType.GrantCurrency:
                     return new AccountAdjustmentRecord(AccountAdjustmentRecordType.ReduceCurrency, code, amount);
                 case AccountAdjustmentRecordType.GrantGood:
-                    // Only the grant-good to remove-good inverse keeps the duration; the other
-                    // branches reset it to zero.
+                    // The good inverses keep the duration; currency records carry none.
                     return new AccountAdjustmentRecord(AccountAdjustmentRecordType.RemoveGood, code, amount, duration);
                 case AccountAdjustmentRecordType.ReduceCurrency:
                     return new AccountAdjustmentRecord(AccountAdjustmentRecordType.GrantCurrency, code, amount);
                 case AccountAdjustmentRecordType.RemoveGood:
-                    return new AccountAdjustmentRecord(AccountAdjustmentRecordType.GrantGood, code, amount);
+                    return new AccountAdjustmentRecord(AccountAdjustmentRecordType.GrantGood, code, amount, duration);
                 default:
                     return null;
             }

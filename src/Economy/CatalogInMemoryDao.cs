@@ -14,6 +14,7 @@ namespace Economy {
         private Catalog catalog;
 
         public CatalogInMemoryDao() {
+            catalog = new Catalog();
         }
 
         /// <summary>
@@ -64,7 +65,7 @@ namespace Economy {
         public bool UpdateLocalizedPriceFromPaymentSource(string itemSku, Price price) {
             lock (catalogLock) {
                 // Every match is updated, not only the first, and both Sku and OriginalSku are
-                // compared. Before any SetCatalog or WipeAll the catalog is null and this throws.
+                // compared.
                 for (int i = 0, len = this.catalog.AllItems.Count; i < len; i++) {
                     Item item = this.catalog.AllItems[i];
                     if (item.Sku.Equals(itemSku)) {

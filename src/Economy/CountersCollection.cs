@@ -65,7 +65,7 @@ namespace Economy
                 foreach (Counter c in readyToSyncCounters)
                 {
                     // Check if the outer Dictionary already contains the date string as key
-                    string dateString = c.Date.ToString(DATE_FORMAT);
+                    string dateString = c.Date.ToString(DATE_FORMAT, System.Globalization.CultureInfo.InvariantCulture);
                     string counterName = c.Name;
                     int counterVal = c.Val;
 

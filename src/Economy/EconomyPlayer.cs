@@ -136,7 +136,7 @@ namespace Economy
         /// </summary>
         public void OnDestroy()
         {
-            snid = Economy.Snid.None; zid = null; snuid = null;
+            snid = Economy.Snid.None; zid = null; snuid = null; playerId = null;
             trackSnid = Economy.Snid.None; trackClientId = 0; 
             token = null; lastSyncedCheckpoint = -1; currentCheckpoint = -1;
         }

@@ -124,9 +124,8 @@ namespace Economy
         /// </summary>
         public EconomyPlayerData Clone()
         {
-            // The list balances are keyed again here, so map-only changes made through
-            // AdjustCurrency or SetCurrency are lost in the copy.
-            return new EconomyPlayerData(balances == null ? new List<long>(0): new List<long>(balances),
+            // The copy is made from the keyed balances, which AdjustCurrency and SetCurrency change.
+            return new EconomyPlayerData(keyedBalances == null ? new Dictionary<string, long>(0) : new Dictionary<string, long>(keyedBalances),
                                          inventory == null ? new Dictionary<string, long>(0) : new Dictionary<string, long>(inventory),
                                          cohorts == null ? new List<Cohort>(0) : new List<Cohort>(cohorts),
                                          inventoryExpiries == null ? new Dictionary<string, DateTime>() : new Dictionary<string, DateTime>(inventoryExpiries),

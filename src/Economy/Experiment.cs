@@ -4,8 +4,8 @@ using System.Collections.Generic;
 namespace Economy
 {
 	/// <summary>
-	/// Variants are set only by the longer constructor or FromDictionary; with the short
-	/// constructor they stay null and ToDictionary throws.
+	/// Variants are set by the longer constructor or FromDictionary; the short constructor leaves
+	/// them empty.
 	/// </summary>
 	public class Experiment
 	{
@@ -22,6 +22,7 @@ namespace Economy
 			this.variantsCount = variantsCount;
 			this.activeVariantNumber = activeVariantNumber;
 			this.xData = xData;
+			this.variants = new List<ExperimentVariant> ();
 		}
 
 		public Experiment (string name, int variantsCount, int activeVariantNumber, Dictionary<string, object> xData, List<ExperimentVariant> variants,

@@ -183,9 +183,7 @@ namespace Economy {
             if (file == null) {
                 return null;
             }
-            // Decoded as ASCII, so any non-ASCII characters in the resource turn into '?' before
-            // parsing.
-            string json = System.Text.Encoding.ASCII.GetString(file.bytes);
+            string json = System.Text.Encoding.UTF8.GetString(file.bytes);
             return (Dictionary<string, object>) Json.Deserialize(json);
         }
 

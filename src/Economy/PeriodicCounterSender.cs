@@ -71,7 +71,7 @@ namespace Economy {
             {
                 CountersCollection countersCollection = LocalStorageFactory.GetInstance().PrepareCountersForSync();
                 var dataToStore = countersCollection.ToDictionary();                
-                EconomyLog.i(LOG_TAG, "Counters data to be sent over remote service " + dataToStore.Values.ToString());
+                EconomyLog.i(LOG_TAG, "Counters data to be sent over remote service " + DictionaryUtils.Print(dataToStore));
                 RemoteServiceFactory.GetInstance().StoreCounters(dataToStore, new StoreCounterRemoteRequestListener());
             }
         }

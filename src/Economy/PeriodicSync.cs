@@ -58,7 +58,7 @@ namespace Economy {
             // negative player interval becomes a non-positive value in seconds, and StartTask then
             // refuses to run.
             this.interval = playerSyncInterval / 1000;
-            this.fullSyncInterval = fullSyncInterval / 1000;
+            this.fullSyncInterval = fullSyncInterval < 0 ? -1 : fullSyncInterval / 1000;
             if (this.isRunning)
             {
                 // A running timer is restarted with no delay, so the new intervals take effect
@@ -79,9 +79,8 @@ namespace Economy {
 			}
 
 			DateTime currentTime = DateTime.Now;
-			// A fullSyncInterval of -1 becomes 0 seconds after the division. Then this comparison
-			// is always true and every tick does a full sync.
-			if (currentTime.Subtract(lastFullSyncTime).TotalSeconds >= fullSyncInterval) {
+			// A negative fullSyncInterval (kept as -1) turns the full sync off.
+			if (fullSyncInterval >= 0 && currentTime.Subtract(lastFullSyncTime).TotalSeconds >= fullSyncInterval) {
 				EconomyLog.i (LOG_TAG, "Sync full data");
 				// Sending is paused for the whole fetch. Both listener callbacks unpause it, so a
 				// new request path must also unpause on every outcome.

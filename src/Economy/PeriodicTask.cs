@@ -61,6 +61,11 @@ namespace Economy {
         {
             lock (this.taskLock)
             {
+                // A stopped task stays stopped; only a running one is disabled and re-enabled.
+                if (!this.isRunning)
+                {
+                    return;
+                }
                 TimeSpan timeSpan = TimeSpan.FromSeconds(interval);
                 // The time of the missed fire is saved so ReenableTask can keep the time that
                 // remained. If the task has never fired, the count starts from the moment it is
@@ -108,7 +113,12 @@ namespace Economy {
                 // The fire time is recorded before the work runs, so DisableTask counts from the
                 // start of the last run.
                 lastFireTime = DateTime.Now;
-                TaskToRun();
+                // A failed run is logged and the timer goes on to the next one.
+                try {
+                    TaskToRun();
+                } catch (Exception e) {
+                    EconomyLog.e(LOG_TAG, "Task failed: " + e);
+                }
 				yield return new WaitForSeconds (interval);
 			}
 		}

@@ -87,13 +87,12 @@ namespace Economy {
             // Works on a snapshot; events added after this call are not included.
             List<TrackingEvent> eventsList = allEvents();
 
-            // Capped at the queue size. A max of zero or an empty queue returns the whole
-            // snapshot, which is then empty only if the queue was empty; a negative max makes
-            // GetRange throw.
+            // Capped at the queue size. A max of zero or an empty queue returns no events; a
+            // negative max makes GetRange throw.
             max = max > eventsList.Count ? eventsList.Count : max;
             if (max == 0) {
                 EconomyLog.i(LOG_TAG, "TRACKING_EVENTS: No events in memory; Skipping");
-                return eventsList;
+                return new List<TrackingEvent>(0);
             }
 
             // Sorting logic is handled at this step, because in the TrackingEventSqliteDao, events will automatically sort

@@ -351,8 +351,7 @@ namespace Economy
      // insert purchasePending true
       Dictionary<string, string> purchaseQueue = GetItemPurchaseQueue();
       try {
-        // A missing receipt throws here and the method returns false; so does a second call,
-        // because Add throws on the existing pending-approval key.
+        // A missing receipt throws here and the method returns false.
         var jsondata = purchaseQueue[receiptId];
         Dictionary<string, object> currObject;
         if(jsondata != null) {
@@ -362,7 +361,7 @@ namespace Economy
           currObject = new Dictionary<string,object>();
         }
         // adding the new value that indicates that these items were not received from Unity purchase
-        currObject.Add(StoreFrontConstants.PURCHASE_PENDING_APPROVAL, true);
+        currObject[StoreFrontConstants.PURCHASE_PENDING_APPROVAL] = true;
         purchaseQueue[receiptId] = Json.Serialize(currObject);
         return SetItemPurchaseQueue(purchaseQueue);
       } catch (Exception) {

@@ -321,9 +321,7 @@ namespace Economy
                     entryDict = new Dictionary<string, object>();
                 }
 
-                // Dictionary.Add throws if the entry already has this key, so calling this twice
-                // for the same receipt throws on the second call.
-                entryDict.Add(StoreFrontConstants.PURCHASE_PENDING_APPROVAL, true);
+                entryDict[StoreFrontConstants.PURCHASE_PENDING_APPROVAL] = true;
 
                 var updatedEntry = Json.Serialize(entryDict);
                 this.purchaseQueue[receiptId] = updatedEntry;

@@ -586,7 +586,11 @@ namespace Economy {
         /// <param name="adjustment">AccountAdjustmentRecord object</param>
         private void AdjustGood(AccountAdjustmentRecord adjustment) {
             // Same rule as AdjustCurrency: no lower bound, so quantities can go below zero.
-            if (!inventory.ContainsKey(adjustment.Code)) {
+            if (adjustment.Duration > 0) {
+                // A timed good moves its expiry, from now when it has none, and keeps its quantity.
+                DateTime expiry;
+                inventoryExpiries[adjustment.Code] = (inventoryExpiries.TryGetValue(adjustment.Code, out expiry) ? expiry : DateTime.Now).AddMilliseconds(adjustment.IsGrant() ? adjustment.Duration : -adjustment.Duration);
+            } else if (!inventory.ContainsKey(adjustment.Code)) {
                 inventory[adjustment.Code] = adjustment.GetAmountPlusOrMinus();
             } else {
                 inventory[adjustment.Code] += adjustment.GetAmountPlusOrMinus();

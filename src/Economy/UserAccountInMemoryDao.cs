@@ -188,8 +188,7 @@ namespace Economy
                 }
                 else
                 {
-                    // Without isSet, durations are not considered, so the amount of a timed good
-                    // is added to its quantity like any other good.
+                    // Without isSet, a timed good moves its expiry (see AdjustGood).
                     ApplyAccountAdjustment(adjustment);
                 }
             }
@@ -227,6 +226,16 @@ namespace Economy
 
         private void AdjustGood(AccountAdjustmentRecord adjustment)
         {
+            if (adjustment.Duration > 0)
+            {
+                // A timed good moves its expiry, from now when it has none, and keeps its quantity.
+                lock (this.inventoryExpiriesLock)
+                {
+                    DateTime expiry;
+                    this.inventoryExpiries[adjustment.Code] = (this.inventoryExpiries.TryGetValue(adjustment.Code, out expiry) ? expiry : DateTime.Now).AddMilliseconds(adjustment.IsGrant() ? adjustment.Duration : -adjustment.Duration);
+                }
+                return;
+            }
             lock (this.inventoryLock)
             {
                 // Works the same way as AdjustCurrency, but for inventory quantities under the

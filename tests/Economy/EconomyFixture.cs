@@ -23,6 +23,7 @@ namespace UnitySdk.Tests.Economy
 		public readonly EconomyServerRemoteService Remote = (EconomyServerRemoteService)RemoteServiceFactory.GetInstance();
 		public readonly List<string> Received = new List<string>();
 		public readonly List<TransactionRecord> Finished = new List<TransactionRecord>();
+		public bool FailNextSync;
 
 		public EconomyFixture()
 		{
@@ -116,6 +117,10 @@ namespace UnitySdk.Tests.Economy
 		public void OnSync(bool fullSync)
 		{
 			Received.Add("sync " + fullSync);
+			if (FailNextSync) {
+				FailNextSync = false;
+				throw new InvalidOperationException("the game's sync handler failed");
+			}
 		}
 
 		public void OnSyncFailed(EconomyErrorCode errorCode, string message)

@@ -1,4 +1,5 @@
 using System;
+using System.Threading;
 using Economy;
 using UnityEngine;
 using Xunit;
@@ -81,6 +82,14 @@ namespace UnitySdk.Tests.Economy
 				Assert.Equal(1500, manager.GetVirtualBalance("coins"));
 				Assert.Equal(2, manager.GetPlayerMessages(false).Count);
 
+				// A negative full-sync interval turns the full sync off; a listener that throws
+				// does not end the periodic sync
+				economy.FailNextSync = true;
+				manager.ResetPeriodicSyncIntervals(1000, -1);
+				EngineLoop.Update();
+				Thread.Sleep(1100);
+				EngineLoop.Update();
+
 				economy.Remote.Server.GameConfig["batch_virtual_transactions"] = "true";
 				manager.ResetPeriodicSyncIntervals(1000, 0);
 				EngineLoop.Update();
@@ -89,7 +98,7 @@ namespace UnitySdk.Tests.Economy
 				economy.Remote.Reachable = false;
 				manager.ResetPeriodicSyncIntervals(1000, 0);
 				EngineLoop.Update();
-				Assert.Equal(new[] { "sync False", "sync True", "sync failed ServerCommunicationError" }, economy.Received);
+				Assert.Equal(new[] { "sync False", "sync False", "sync False", "sync True", "sync failed ServerCommunicationError" }, economy.Received);
 			}
 		}
 
@@ -144,8 +153,10 @@ namespace UnitySdk.Tests.Economy
 				EngineLoop.Update();
 				Assert.Equal(new[] { "sync False" }, economy.Received);
 
+				EconomyConfiguration.GetInstance().EconomyPlayer.PlayerId = "player-1";
 				manager.Shutdown();
 				Assert.False(manager.HasStarted());
+				Assert.Equal("UNKNOWN", EconomyConfiguration.GetInstance().EconomyPlayer.GetLoginIdentification());
 				manager.ResetPeriodicSyncIntervals(1000, 3600000);
 				EngineLoop.Update();
 				Assert.Single(economy.Received);

@@ -100,6 +100,14 @@ namespace UnitySdk.Tests.Economy
 				store.CreatePurchase(new RealMoneyPurchase(purchase), "request");
 				Assert.Single(economy.Received);
 				Assert.Equal(TransactionStatus.Failed, Record("no-receipt").Status);
+
+				// An item missing from the catalog has no prices; its refusal closes it the same way
+				economy.Remote.Reachable = true;
+				RealMoneyPurchase unknown = new RealMoneyPurchase("gold_bar", "", DateTime.Now, "receipt", "unknown-item", "request-2", new Dictionary<string, object>(), "tracking");
+				store.CreatePurchase(unknown, "request-2");
+				store.CreatePurchase(new RealMoneyPurchase(unknown), "request-2");
+				Assert.Equal(new[] { "purchase error ServerRejectedRequest coins_pack_small", "purchase error ServerRejectedRequest gold_bar" }, economy.Received);
+				Assert.Equal(TransactionStatus.Failed, Record("unknown-item").Status);
 			}
 		}
 

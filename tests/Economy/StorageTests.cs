@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using Economy;
 using UnityEngine;
@@ -18,6 +19,7 @@ namespace UnitySdk.Tests.Economy
 		private readonly string previousKey = EconomyConfiguration.GetInstance().ClientReceiptKey;
 		private readonly EconomyGameConfigData previousGameConfig = EconomyConfiguration.GetInstance().GameConfig;
 		private readonly bool previousDisableGoods = EconomyConfiguration.GetInstance().DisableGoods;
+		private readonly CultureInfo previousCulture = CultureInfo.CurrentCulture;
 
 		public StorageTests()
 		{
@@ -38,6 +40,7 @@ namespace UnitySdk.Tests.Economy
 			EconomyConfiguration.GetInstance().DisableGoods = previousDisableGoods;
 			PlayerPrefs.FilePath = previousPrefsFile;
 			File.Delete(prefsFile);
+			CultureInfo.CurrentCulture = previousCulture;
 		}
 
 		private static void NewProcess(LocalStorage storage, string login)
@@ -93,6 +96,8 @@ namespace UnitySdk.Tests.Economy
 		[Fact]
 		public void DefaultStorage_RestartFindsWhatWasStored_AndATamperedStoreReadsEmpty()
 		{
+			// A device whose calendar is not the Gregorian one
+			CultureInfo.CurrentCulture = new CultureInfo("th-TH");
 			LocalStorage storage = LocalStorageFactory.GetInstance();
 			storage.Startup("player-1");
 			storage.SetCurrencies(new List<Currency> { Currency.FromDictionary(Dict("code", "coins", "singular_name", "Coin", "plural_name", "Coins")) });
@@ -119,7 +124,7 @@ namespace UnitySdk.Tests.Economy
 			Assert.Equal("v-1", Assert.Single(storage.GetIncurredVirtualTransactions()).TransactionIdentifier);
 			Assert.Equal("r-1", Assert.Single(storage.GetPendingRealTransactions()).TransactionIdentifier);
 			Assert.Equal("true", StoreFrontFactory.GetInstance().GetAdditionalPurchaseDetails("req-1")[StoreFrontConstants.PURCHASE_PENDING_APPROVAL]);
-			Assert.Equal(1, storage.PrepareCountersForSync().Collection[DateTime.Now.ToString("yyyy-MM-dd")]["app_start"]);
+			Assert.Equal(1, storage.PrepareCountersForSync().Collection[DateTime.Now.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture)]["app_start"]);
 			Assert.Equal("purchase-1", ((PurchaseTrackingEvent)Assert.Single(storage.GetAllEvents())).PurchaseId);
 
 			// The stored balances are changed behind the storage's back; their checksum no longer fits.
@@ -138,6 +143,8 @@ namespace UnitySdk.Tests.Economy
 		{
 			WebLocalStorage web = WebLocalStorage.GetInstance();
 			web.Startup("player-1");
+			// The store's names and prices may come before any catalog
+			web.UpdateItemsFromPaymentProvider(new Dictionary<string, string> { { "sku.gems", "Gems" } }, new Dictionary<string, string>(), new Dictionary<string, Price>());
 			web.SetCurrencies(new List<Currency> { Currency.FromDictionary(Dict("code", "coins")) });
 			web.StorePlayerData(PlayerData(web, 7, 0), false);
 			web.AddVirtualTransactionRecord(VirtualRecord("v-1", "coins", 5), false);

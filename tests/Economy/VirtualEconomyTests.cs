@@ -103,6 +103,13 @@ namespace UnitySdk.Tests.Economy
 
 				transactions.RewardVirtual(economy.Item("daily_reward"), 1, 3, Track);
 				transactions.RewardVirtual(economy.Item("daily_reward"), 1, 4, Track);
+				// A good granted for a time gets an expiry, not one more in the inventory
+				transactions.BeginTransaction("boost", "boost", 4, Track, false);
+				transactions.GrantGoodForDuration("boost", "no_ads", 3600000);
+				transactions.IncurTransaction("boost");
+				Assert.Equal(0, manager.GetQuantityInInventory("no_ads"));
+				LocalStorageFactory.GetInstance().SaveTransactionsToDisk();
+				Assert.True(FileUtil.GetInstance().ReadOne(FileUtil.DatabaseType.InventoryExpiries).ContainsKey("no_ads"));
 				Assert.Equal(1000, manager.GetVirtualBalance("coins"));
 				Assert.Equal(900, economy.Account.Balances["coins"]);
 

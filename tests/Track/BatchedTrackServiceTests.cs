@@ -214,6 +214,8 @@ namespace UnitySdk.Tests.Track
 			normal.OnTrackCallsLoaded += (sender, e) => loaded.Add(e.TrackCall);
 			high.OnTrackCallsLoaded += (sender, e) => loaded.Add(e.TrackCall);
 			var second = Service(Settings(), normal, high, call => call.TrackType == "level");
+			// Loaded calls are not stored a second time
+			Assert.Single(File.ReadAllLines(Path.Combine(folder, "normal")));
 			second.SendImmediately();
 
 			Assert.Equal(new[] { "count", "level" }, loaded.Select(call => call.TrackType));

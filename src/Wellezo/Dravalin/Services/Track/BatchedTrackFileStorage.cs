@@ -7,7 +7,7 @@ namespace Wellezo.Dravalin.Services.Track
     /// Keeps stored calls in a file, one "type TAB data" line each, so calls not yet sent survive a restart.
     /// A batch takes every call stored before it began: EndBatch forgets those, whatever the outcome, since
     /// the batcher keeps retried calls in memory. Calls that never reached a send, such as calls queued while
-    /// offline, are handed back by the next Init.
+    /// offline, are handed back by the next Init and stay stored until a batch takes them.
     /// </summary>
     public class BatchedTrackFileStorage : IBatchedTrackStorage
     {
@@ -25,24 +25,21 @@ namespace Wellezo.Dravalin.Services.Track
             this.trackCallFactory = trackCallFactory;
         }
 
-        /// <summary>
-        /// The file is emptied before the loaded calls are handed on, so handlers may store them again.
-        /// </summary>
         public void Init()
         {
             var loaded = new List<ITrackCall>();
             lock (sync)
             {
+                storedCalls.Clear();
                 if (File.Exists(path))
                 {
                     foreach (string line in File.ReadAllLines(path))
                     {
                         int tab = line.IndexOf('\t');
                         loaded.Add(trackCallFactory.FromString(line.Substring(tab + 1), line.Substring(0, tab)));
+                        storedCalls.Add(new KeyValuePair<int, string>(++lastSequence, line));
                     }
                 }
-                storedCalls.Clear();
-                Save();
             }
 
             foreach (ITrackCall call in loaded)

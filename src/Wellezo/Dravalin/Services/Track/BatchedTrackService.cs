@@ -107,11 +107,11 @@ namespace Wellezo.Dravalin.Services.Track
 
         /// <summary>
         /// Calls loaded from storage go back through AddTrackCall, so they are subject to flood
-        /// control and priority routing like new calls.
+        /// control and priority routing like new calls; the storage holds them already.
         /// </summary>
         private void HandleTrackCallsLoaded(object sender, TrackCallEventArgs e)
         {
-            AddTrackCall(e.TrackCall);
+            AddTrackCall(e.TrackCall, false);
 
             if (OnTrackCallLoaded != null)
             {
@@ -833,12 +833,11 @@ namespace Wellezo.Dravalin.Services.Track
                 return 0;
             }
 
-            // A max of zero or less means this window has no cap. Items are still recorded, but
-            // old ones are only pruned on the capped path.
+            // A max of zero or less means this window has no cap. Items are still recorded, and
+            // old ones pruned, on both paths.
+            RemoveOldFloodItems(floodWindow, ref floodWindowCount);
             if (max > 0)
             {
-                RemoveOldFloodItems(floodWindow, ref floodWindowCount);
-
                 // Only the part that fits is recorded, so the window never holds more than max.
                 // The overflow is reported to the caller, not stored.
                 if (floodWindowCount + count > max)
