@@ -196,11 +196,11 @@ namespace Economy
         public static List<AccountAdjustmentRecord> ParseAdjustments(List<object> currencyAdjustments, List<object> goodAdjustments, Dictionary<string, object> goodAdjustmentExpiries, List<string> currencyCodes)
         {
 
-            List<AccountAdjustmentRecord> returnList = ParseCurrencyAdjustments(currencyAdjustments, currencyCodes);
+            List<AccountAdjustmentRecord> currencyAdjustmentsList = ParseCurrencyAdjustments(currencyAdjustments, currencyCodes);
             List<AccountAdjustmentRecord> goodAdjustmentsList = ParseGoodAdjustments(goodAdjustments);
             List<AccountAdjustmentRecord> goodAdjustmentExpiriesList = ParseGoodAdjustmentExpiries(goodAdjustmentExpiries);
 
-            List<AccountAdjustmentRecord> fullList = new List<AccountAdjustmentRecord>(returnList);
+            List<AccountAdjustmentRecord> fullList = new List<AccountAdjustmentRecord>(currencyAdjustmentsList);
             fullList.AddRange(goodAdjustmentsList);
             fullList.AddRange(goodAdjustmentExpiriesList);
             return fullList;
@@ -251,9 +251,9 @@ namespace Economy
             return returnDictionary;
         }
 
-        private static Dictionary<string, object> EventToJson(TrackingEvent current)
+        private static Dictionary<string, object> EventToJson(TrackingEvent trackingEvent)
         {
-            return current.ToDictionary();
+            return trackingEvent.ToDictionary();
         }
 
         public static List<object> EventsToJson(List<TrackingEvent> events)
@@ -316,19 +316,19 @@ namespace Economy
         /// currency, in storage order, and 0 where there is no change. Example: three currencies
         /// with only the second losing 4 gives [0, -4, 0].
         /// </summary>
-        private static void AddAdjustmentsToJson(TransactionRecord t, Dictionary<string, object> dictionary)
+        private static void AddAdjustmentsToJson(TransactionRecord transactionRecord, Dictionary<string, object> dictionary)
         {
             //Default all currencies to zero since we don't know which currency gains are being sent
             //and adjustment record list only contains non-zero changes
             List<object> currencyAdjs = new List<object>(0);
             List<object> goodAdjs = new List<object>(0);
-            List<Currency> list = LocalStorageFactory.GetInstance().GetCurrencies();
-            foreach (Currency currency in list)
+            List<Currency> currencies = LocalStorageFactory.GetInstance().GetCurrencies();
+            foreach (Currency currency in currencies)
             {
                 bool wasCurrencyAdded = false;
                 // Only the first matching record per currency is sent. A duplicate record for the
                 // same code is dropped.
-                foreach (AccountAdjustmentRecord record in t.AdjustmentRecords)
+                foreach (AccountAdjustmentRecord record in transactionRecord.AdjustmentRecords)
                 {
                     if (record.IsCurrencyAdjustment() && record.Code.Equals(currency.Code))
                     {
@@ -346,7 +346,7 @@ namespace Economy
                 }
             }
 
-            foreach (AccountAdjustmentRecord currentRecord in t.AdjustmentRecords)
+            foreach (AccountAdjustmentRecord currentRecord in transactionRecord.AdjustmentRecords)
             {
                 if (currentRecord.IsGoodAdjustment())
                 {
@@ -416,8 +416,7 @@ namespace Economy
 
         public static List<object> ParseVirtualTransactionsData(Dictionary<string, object> data)
         {
-            List<object> transactionsData = DictionaryUtils.GetList(data, JsonFields.VIRTUAL_TRANSACTIONS);
-            return transactionsData;
+            return DictionaryUtils.GetList(data, JsonFields.VIRTUAL_TRANSACTIONS);
         }
 
         public static TransactionRecord ParseTransaction(Dictionary<string, object> data, List<string> currencyCodes) {
@@ -429,7 +428,7 @@ namespace Economy
         /// Parses an individual virtual transaction from Json data
         /// </summary>
         /// <returns>The virtual transaction data.</returns>
-        /// <param name="data">Data.</param>
+        /// <param name="transactionData">Transaction data.</param>
         public static TransactionRecord ParseTransactionData(Dictionary<string,object> transactionData, List<string> currencyCodes) {
 			if (transactionData == null) {
 				return null;
@@ -564,8 +563,7 @@ namespace Economy
                 EconomyLog.w(LOG_TAG, "Data while searching for " + JsonFields.BUILD_VERSION + " was null");
                 return null;
             }
-            string buildSignature = DictionaryUtils.GetString(data, JsonFields.BUILD_VERSION);
-            return buildSignature;
+            return DictionaryUtils.GetString(data, JsonFields.BUILD_VERSION);
         }
 
         /// <summary>
@@ -894,9 +892,7 @@ namespace Economy
         /// <param name="data">Json data</param>
         public static DateTime ParseServerTime(Dictionary<string, object> data) {
             String serverTime = DictionaryUtils.GetString(data, JsonFields.SERVER_TIME);
-            DateTime time = DateUtils.DateFromISO8601(serverTime);
-
-            return time;
+            return DateUtils.DateFromISO8601(serverTime);
         }
 
         /// <summary>
@@ -917,12 +913,10 @@ namespace Economy
             List<object> originalItemList = DictionaryUtils.GetList(data, JsonFields.ORIGINAL_ITEMS);
             List<object> overrideItemsList = DictionaryUtils.GetList(data, JsonFields.OVERRIDE_ITEMS);
 
-            List<Item> deactivatedItems = ParseItems(overrideItemsList, false, virtualCurrencyCodes);
+            List<Item> overrideItems = ParseItems(overrideItemsList, false, virtualCurrencyCodes);
             List<Item> items = ParseItems(originalItemList, true, virtualCurrencyCodes);
 
-            Catalog catalog = new Catalog(categories, campaigns, items, deactivatedItems, experiments);
-
-            return catalog;
+            return new Catalog(categories, campaigns, items, overrideItems, experiments);
 		}
 
         /// <summary>
@@ -1061,7 +1055,7 @@ namespace Economy
         /// <summary>
         /// Parses experiments from json.  Items that cannot be successfully parsed will not be added to the list of experiments.
         /// </summary>
-        /// <param name="experimentsList">List of experiments</param>
+        /// <param name="experimentsData">List of experiments</param>
         /// <returns>List of experiments</returns>
         public static List<Experiment> ParseExperiments(List<object> experimentsData)
         {
@@ -1156,8 +1150,8 @@ namespace Economy
         /// </summary>
         /// <returns>IAP price object</returns>
         /// <param name="data">Json data</param>
-        /// <param name="currencyIso">Currency iso</param>
-        /// <param name="amountCents">Amount cents</param>
+        /// <param name="currencyKey">Currency key</param>
+        /// <param name="amountKey">Amount key</param>
         /// <param name="expected">Expected</param>
         public static Price ParseIAPPrice(Dictionary<string, object> data, string currencyKey, string amountKey, bool expected) {
             String currency = DictionaryUtils.OptString(data, currencyKey, null);
@@ -1214,9 +1208,7 @@ namespace Economy
                 return -1;
             }
 
-            int track = DictionaryUtils.GetInt(player, JsonFields.TRACK);
-
-            return track;
+            return DictionaryUtils.GetInt(player, JsonFields.TRACK);
         }
 
         #endregion
@@ -1227,24 +1219,24 @@ namespace Economy
         /// Gets the Stereotype enum as defined by server
         /// </summary>
         /// <returns>Stereotype enum</returns>
-        /// <param name="s">S.</param>
-        private static Stereotype GetStereotype(string s) 
+        /// <param name="stereotypeName">Stereotype name.</param>
+        private static Stereotype GetStereotype(string stereotypeName) 
         {
-			if (s == null) {
-				EconomyLog.w(LOG_TAG, "Failed to parse stereotype " + s);
+			if (stereotypeName == null) {
+				EconomyLog.w(LOG_TAG, "Failed to parse stereotype " + stereotypeName);
 				return Stereotype.Purchasable;
-			} else if (s.ToLower().Equals(Stereotype.Purchasable.ToString().ToLower())) {
+			} else if (stereotypeName.ToLower().Equals(Stereotype.Purchasable.ToString().ToLower())) {
 				return Stereotype.Purchasable;
-			} else if (s.ToLower().Equals(Stereotype.Reward.ToString().ToLower())) {
+			} else if (stereotypeName.ToLower().Equals(Stereotype.Reward.ToString().ToLower())) {
 				return Stereotype.Reward;
-			} else if (s.ToLower().Equals(Stereotype.Spend.ToString().ToLower())) {
+			} else if (stereotypeName.ToLower().Equals(Stereotype.Spend.ToString().ToLower())) {
 				return Stereotype.Spend;
-			} else if (s.ToLower().Equals(Stereotype.Exchange.ToString().ToLower())) {
+			} else if (stereotypeName.ToLower().Equals(Stereotype.Exchange.ToString().ToLower())) {
 				return Stereotype.Exchange;
-			} else if (s.ToLower().Equals(Stereotype.Subscription.ToString().ToLower())) {
+			} else if (stereotypeName.ToLower().Equals(Stereotype.Subscription.ToString().ToLower())) {
 				return Stereotype.Subscription;
 			}
-			EconomyLog.w( LOG_TAG, "Failed to parse stereotype type " + s);
+			EconomyLog.w( LOG_TAG, "Failed to parse stereotype type " + stereotypeName);
 			return Stereotype.Purchasable;
 		}
 
@@ -1252,25 +1244,25 @@ namespace Economy
         /// Gets the PlayerMessageType as defined by the server
         /// </summary>
         /// <returns>The player message type.</returns>
-        /// <param name="s">S.</param>
-        private static PlayerMessageType GetPlayerMessageType(string s) {
-			if (s == null) {
-				EconomyLog.w(LOG_TAG, "Failed to parse player message type " + s);
+        /// <param name="messageType">Message type.</param>
+        private static PlayerMessageType GetPlayerMessageType(string messageType) {
+			if (messageType == null) {
+				EconomyLog.w(LOG_TAG, "Failed to parse player message type " + messageType);
 				return PlayerMessageType.None;
-			} else if (s.ToLower().Equals("global_grant")) {
+			} else if (messageType.ToLower().Equals("global_grant")) {
 				return PlayerMessageType.GlobalGrant;
-			} else if (s.ToLower().Equals("manual_adjustment")) {
+			} else if (messageType.ToLower().Equals("manual_adjustment")) {
 				return PlayerMessageType.ManualAdustment;
-			} else if (s.ToLower().Equals("player_gift")) {
+			} else if (messageType.ToLower().Equals("player_gift")) {
 				return PlayerMessageType.PlayerGift;
-			} else if (s.ToLower().Equals("player_transfer")) {
+			} else if (messageType.ToLower().Equals("player_transfer")) {
 				return PlayerMessageType.PlayerTransfer;
-			} else if (s.ToLower().Equals("none")) {
+			} else if (messageType.ToLower().Equals("none")) {
 				return PlayerMessageType.None;
-			} else if (s.ToLower().Equals("send_message")) {
+			} else if (messageType.ToLower().Equals("send_message")) {
 				return PlayerMessageType.SendMessage;
 			}
-			EconomyLog.w( LOG_TAG, "Failed to parse player message type " + s);
+			EconomyLog.w( LOG_TAG, "Failed to parse player message type " + messageType);
 			return PlayerMessageType.None;
 		}
 
@@ -1278,12 +1270,12 @@ namespace Economy
         /// Gets the Snid enum
         /// </summary>
         /// <returns>Snid enum type</returns>
-        /// <param name="i">int representation of Snid as defined by server</param>
-        private static Snid GetSnid(int i) {
-			if (Enum.IsDefined(typeof(Snid), i)) {
-				return (Snid)i;
+        /// <param name="snid">int representation of Snid as defined by server</param>
+        private static Snid GetSnid(int snid) {
+			if (Enum.IsDefined(typeof(Snid), snid)) {
+				return (Snid)snid;
 			}
-			EconomyLog.w( LOG_TAG, "Failed to parse snid " + i);
+			EconomyLog.w( LOG_TAG, "Failed to parse snid " + snid);
 			return Snid.None;
 		}
 
