@@ -342,9 +342,9 @@ namespace Economy
 			
 			// The digest must be computed before storage, so the stored record carries its
 			// signature.
-			string id = this.GetEconomyDigestForVirtualTransaction ();
+			string digest = this.GetEconomyDigestForVirtualTransaction ();
 			
-			this.transactionRecord.EconomyDigest = id;
+			this.transactionRecord.EconomyDigest = digest;
 			
 			// apply the adjustments to the persisted local storage balances and inventory
 			LocalStorageFactory.GetInstance ().AddVirtualTransactionRecord (this.transactionRecord, this.isSet);

@@ -11,7 +11,7 @@ namespace Economy {
     /// The server status that marks a transaction as permanently rejected; every other error code
     /// is retried.
     /// </summary>
-    private static readonly int SERVER_REJECTED_ERROR_CODE = 428;
+    private static readonly int SERVER_REJECTED_ERROR_CODE = AbstractRemoteService.SERVER_REJECTED_REQUEST_CODE;
 
     private EconomyTransactionManager() {}
 
@@ -961,8 +961,8 @@ namespace Economy {
     /// its inverse and a leftover server one is added, so the stored transaction ends up matching
     /// the server.
     /// </summary>
-    private void AuditLocalAdjustments(TransactionRecord t, List<AccountAdjustmentRecord> serverAdjustments) {
-      List<AccountAdjustmentRecord> localAdjustments = t.AdjustmentRecords;
+    private void AuditLocalAdjustments(TransactionRecord transactionRecord, List<AccountAdjustmentRecord> serverAdjustments) {
+      List<AccountAdjustmentRecord> localAdjustments = transactionRecord.AdjustmentRecords;
 
       EconomyLog.d(LOG_TAG, "Auditing adjustments (SERVER)in " + serverAdjustments);
       EconomyLog.d(LOG_TAG, "Auditing adjustments (LOCAL)in " + localAdjustments);
@@ -977,13 +977,13 @@ namespace Economy {
       // Whatever we have left does not match, process local adjustments
       foreach (AccountAdjustmentRecord localInvalidAdjustment in localAdjustments) {
         EconomyLog.e(LOG_TAG, "Found adjustment mismatch during transaction, revoking " + localInvalidAdjustment);
-        LocalStorageFactory.GetInstance().AddAdjustmentToTransaction(t.TransactionIdentifier, localInvalidAdjustment.GetInverse());
+        LocalStorageFactory.GetInstance().AddAdjustmentToTransaction(transactionRecord.TransactionIdentifier, localInvalidAdjustment.GetInverse());
       }
 
       // Whatever we have left does not match, process server adjustments
       foreach (AccountAdjustmentRecord serverInvalidAdjustment in serverAdjustments) {
         EconomyLog.e(LOG_TAG, "Found adjustment mismatch during transaction, granting " + serverInvalidAdjustment);
-        LocalStorageFactory.GetInstance().AddAdjustmentToTransaction(t.TransactionIdentifier, serverInvalidAdjustment);
+        LocalStorageFactory.GetInstance().AddAdjustmentToTransaction(transactionRecord.TransactionIdentifier, serverInvalidAdjustment);
       }
     }
 

@@ -288,16 +288,16 @@ namespace Economy
 		/// </summary>
 		public bool IsEmpty()
 		{
-			bool flag = true;
+			bool isEmpty = true;
 			foreach (AccountAdjustmentRecord adjustmentRecord in this.adjustmentRecords)
 			{
 				if (adjustmentRecord.Amount != 0L || adjustmentRecord.Duration != 0L)
 				{
-					flag = false;
+					isEmpty = false;
 					break;
 				}
 			}
-			return flag;
+			return isEmpty;
 		}
 		
 		public List<AccountAdjustmentRecord> CurrencyAdjustmentRecords()
@@ -352,11 +352,11 @@ namespace Economy
 		{
 			if (adjustment.IsCurrencyAdjustment())
 			{
-				foreach (AccountAdjustmentRecord record2 in this.adjustmentRecords)
+				foreach (AccountAdjustmentRecord record in this.adjustmentRecords)
 				{
-					if (record2.IsCurrencyAdjustment() && record2.Code.Equals(adjustment.Code))
+					if (record.IsCurrencyAdjustment() && record.Code.Equals(adjustment.Code))
 					{
-						record2.CombineWithAdjustment(adjustment);
+						record.CombineWithAdjustment(adjustment);
 						return;
 					}
 				}
@@ -425,16 +425,16 @@ namespace Economy
 			TransactionRecord record = new TransactionRecord(DictionaryUtils.GetString(dictionary, SerializingConstants.TRANSACTION_IDENTIFIER), DateUtils.DateFromISO8601(DictionaryUtils.GetString(dictionary, SerializingConstants.DATE)), (TransactionStatus) Enum.Parse(typeof(TransactionStatus), DictionaryUtils.GetString(dictionary, SerializingConstants.STATUS)), purchase, DictionaryUtils.GetString(dictionary, SerializingConstants.REASON), DictionaryUtils.GetInt(dictionary, SerializingConstants.CHECKPOINT), DictionaryUtils.GetInt(dictionary, SerializingConstants.TRACK), (Snid) Enum.Parse(typeof(Snid), DictionaryUtils.GetString(dictionary, SerializingConstants.RECEIVER_SNID)), DictionaryUtils.GetString(dictionary, SerializingConstants.RECEIVER_ZID), DictionaryUtils.GetBool(dictionary, SerializingConstants.TRANSFER), DictionaryUtils.GetString(dictionary, SerializingConstants.ECONOMY_DIGEST));
 			// The adjustments are set after construction because the constructor always starts
 			// with an empty list. Entries that are not dictionaries are skipped.
-			List<object> list = DictionaryUtils.GetList(dictionary, SerializingConstants.ADJUSTMENT_RECORDS);
-			List<AccountAdjustmentRecord> list2 = new List<AccountAdjustmentRecord>(list.Count);
-			foreach (object obj2 in list)
+			List<object> entries = DictionaryUtils.GetList(dictionary, SerializingConstants.ADJUSTMENT_RECORDS);
+			List<AccountAdjustmentRecord> adjustments = new List<AccountAdjustmentRecord>(entries.Count);
+			foreach (object entry in entries)
 			{
-				if (obj2 is Dictionary<string, object>)
+				if (entry is Dictionary<string, object>)
 				{
-					list2.Add(AccountAdjustmentRecord.FromDictionary((Dictionary<string, object>) obj2));
+					adjustments.Add(AccountAdjustmentRecord.FromDictionary((Dictionary<string, object>) entry));
 				}
 			}
-			record.AdjustmentRecords = list2;
+			record.AdjustmentRecords = adjustments;
 			return record;
 		}
 	}
