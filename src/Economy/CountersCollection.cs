@@ -75,11 +75,11 @@ namespace Economy
                         // Date and Sub-key are already existent
                         if (collection[dateString].ContainsKey(counterName))
                         {
-                            int lastCounterName = collection[dateString][counterName];
-                            int newCounterName = lastCounterName + counterVal;
+                            int lastCounterVal = collection[dateString][counterName];
+                            int newCounterVal = lastCounterVal + counterVal;
                             EconomyLog.i(LOG_TAG, "Date and counter key already exist, replace the value for these keys");
 
-                            collection[dateString][counterName] = newCounterName;
+                            collection[dateString][counterName] = newCounterVal;
                         }
                         // Date exists but Sub-key we just have to add/replace the value
                         else
@@ -91,10 +91,10 @@ namespace Economy
                     // Eveything is new
                     else
                     {
-                        Dictionary<string, int> counter = new Dictionary<string, int>();
+                        Dictionary<string, int> counters = new Dictionary<string, int>();
                         // Create the inner Dictionary and add it to the out Dictionary
-                        counter[counterName] = counterVal;
-                        collection[dateString] = counter;
+                        counters[counterName] = counterVal;
+                        collection[dateString] = counters;
                     }
                 }
             }
@@ -144,26 +144,25 @@ namespace Economy
         /// </summary>
         public static CountersCollection FromDictionary(Dictionary<string, object> dictionary)
         {
-            Dictionary<string, Dictionary<string, int>> d = new Dictionary<string, Dictionary<string, int>>();
+            Dictionary<string, Dictionary<string, int>> collection = new Dictionary<string, Dictionary<string, int>>();
 
             foreach (string key in dictionary.Keys)
             {
                 if (dictionary[key] is Dictionary<string, int>)
                 {
-                    Dictionary<string, int> counters = (Dictionary<string, int>)dictionary[key];
-                    d[key] = counters;
+                    collection[key] = (Dictionary<string, int>)dictionary[key];
                 }
                 else if (dictionary[key] is Dictionary<string, object>)
                 {
-                    d[key] = new Dictionary<string, int>();
+                    collection[key] = new Dictionary<string, int>();
                     foreach (KeyValuePair<string, object> counter in (Dictionary<string, object>)dictionary[key])
                     {
-                        d[key][counter.Key] = System.Convert.ToInt32(counter.Value);
+                        collection[key][counter.Key] = System.Convert.ToInt32(counter.Value);
                     }
                 }
             }
             
-            return new CountersCollection(d);
+            return new CountersCollection(collection);
         }
     }
 }

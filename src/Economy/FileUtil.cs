@@ -239,8 +239,8 @@ namespace Economy {
             System.IO.StreamReader file = null;
 			try {
 				file = new System.IO.StreamReader(fileName);	
-                string str = file.ReadLine();
-                record = (Dictionary<string, object>)Json.Deserialize(str);
+                string line = file.ReadLine();
+                record = (Dictionary<string, object>)Json.Deserialize(line);
                 // Only the first line is parsed; these files hold a single JSON record.
                 return record;//only one line in file
 			} catch (System.IO.IOException e) {

@@ -57,9 +57,9 @@ namespace Economy {
             }
         }
 
-        private void DeleteEventFromQueue(string eventCode) {
+        private void DeleteEventFromQueue(string eventIdentifier) {
             lock (eventQueueLock) {
-                eventQueue.Remove(eventCode);
+                eventQueue.Remove(eventIdentifier);
             }
         }
 

@@ -522,9 +522,9 @@ namespace Economy
       var transactions = new Dictionary<string, TransactionRecord>();
       List<Dictionary<string, object>> readArray = FileUtil.GetInstance().Read(dbType);
       // Records sharing an identifier collapse to the last one read.
-      foreach (Dictionary<string, object> t in readArray)
+      foreach (Dictionary<string, object> transactionDictionary in readArray)
       {
-        TransactionRecord record = TransactionRecord.FromDictionary(t);
+        TransactionRecord record = TransactionRecord.FromDictionary(transactionDictionary);
         transactions[record.TransactionIdentifier] = record;
       }
       return transactions;
@@ -656,8 +656,7 @@ namespace Economy
     public bool IsTransactionIdDistinct(string transactionId)
     {
       Dictionary<string, object> distinctTransactions = GetDistinctTransactionIds();
-      bool isDistinct = !distinctTransactions.ContainsKey(transactionId);
-      return isDistinct;
+      return !distinctTransactions.ContainsKey(transactionId);
     }
     public bool InsertDistinctTransactionId(string transactionId)
     {

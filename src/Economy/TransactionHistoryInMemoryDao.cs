@@ -477,16 +477,16 @@ namespace Economy
         {
             // The copy is built under the lock and returned, so callers never touch the live
             // queue.
-            var purchaseHistory = new Dictionary<string, string>();
+            var queueCopy = new Dictionary<string, string>();
             lock (this.purchaseQueueLock)
             {
                 foreach (String receiptId in this.purchaseQueue.Keys)
                 {
-                    purchaseHistory[receiptId] = this.purchaseQueue[receiptId];
+                    queueCopy[receiptId] = this.purchaseQueue[receiptId];
                 }
             }
 
-            return purchaseHistory;
+            return queueCopy;
         }
 
         /// <summary>

@@ -549,8 +549,8 @@ namespace Economy {
         // Write inventory to disk
         private bool WriteInventoryToDisk(Dictionary<string, long> inventory) {
             Dictionary<string, object> dictionary = new Dictionary<string, object>();
-            foreach (KeyValuePair<string, long> balance in inventory) {
-                dictionary[balance.Key] = balance.Value;
+            foreach (KeyValuePair<string, long> item in inventory) {
+                dictionary[item.Key] = item.Value;
             }
             FileUtil.GetInstance().WriteOne(FileUtil.DatabaseType.Inventory, dictionary);
             return true;
