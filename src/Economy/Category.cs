@@ -153,11 +153,10 @@ namespace Economy
 				return null;
 			}
 
-			Category category = new Category (DictionaryUtils.GetString (dictionary, SerializingConstants.CODE),
+			return new Category (DictionaryUtils.GetString (dictionary, SerializingConstants.CODE),
 				DictionaryUtils.GetDictionary (dictionary, SerializingConstants.XDATA),
 				DictionaryUtils.GetString (dictionary, SerializingConstants.NAME),
 				DictionaryUtils.GetString (dictionary, SerializingConstants.DESCRIPTION));
-			return category;
 		}
 
 		public override string ToString ()

@@ -63,13 +63,10 @@ namespace Economy
 				return null;
 			}
 
-			Cohort cohort = new Cohort {
+			return new Cohort {
 				Name = DictionaryUtils.GetString (dictionary, SerializingConstants.NAME),
 				Code = DictionaryUtils.GetString (dictionary, SerializingConstants.CODE)
 			};
-
-
-			return cohort;
 		}
 
 

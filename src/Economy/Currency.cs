@@ -67,12 +67,11 @@ namespace Economy
 				return null;
 			}
 
-			Currency currency = new Currency {
+			return new Currency {
 				Code = DictionaryUtils.GetString (dictionary, SerializingConstants.CODE),
 				SingularName = DictionaryUtils.GetString (dictionary, SerializingConstants.SINGULAR_NAME),
 				PluralName = DictionaryUtils.GetString (dictionary, SerializingConstants.PLURAL_NAME)
 			};
-			return currency;
 		}
 
 		/// <summary>

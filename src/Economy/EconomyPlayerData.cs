@@ -162,7 +162,7 @@ namespace Economy
               }
               else
               {
-                result.Add((long)0);
+                result.Add(0);
               }
               i++;
             }

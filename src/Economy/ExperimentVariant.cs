@@ -71,11 +71,10 @@ namespace Economy
 				return null;
 			}
 
-			ExperimentVariant experiment = new ExperimentVariant (DictionaryUtils.GetString (dictionary, SerializingConstants.NAME),
+			return new ExperimentVariant (DictionaryUtils.GetString (dictionary, SerializingConstants.NAME),
 				                               DictionaryUtils.GetInt (dictionary, SerializingConstants.NUMBER),
 				                               DictionaryUtils.GetDictionary (dictionary, SerializingConstants.XDATA)
 			                               );
-			return experiment;
 		}
 
 		public override string ToString ()

@@ -399,8 +399,8 @@ namespace Economy
             // Tags and adjustments are copied into List<object> so the output holds only plain
             // values and nested dictionaries.
             List<object> tagsList = new List<object>(tags.Count);
-            foreach (string key in tags) {
-                tagsList.Add(key);
+            foreach (string tag in tags) {
+                tagsList.Add(tag);
             }
             dict[SerializingConstants.TAGS] = tagsList;
 

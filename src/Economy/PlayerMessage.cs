@@ -69,10 +69,10 @@ namespace Economy
         /// </summary>
         public List<AccountAdjustmentRecord> getAllAdjustments()
         {
-            List<AccountAdjustmentRecord> list = new List<AccountAdjustmentRecord>(0);
-            if (goodAdjustments != null) list.AddRange(goodAdjustments);
-            if (currencyAdjustments != null) list.AddRange(currencyAdjustments);
-            return list;
+            List<AccountAdjustmentRecord> allAdjustments = new List<AccountAdjustmentRecord>(0);
+            if (goodAdjustments != null) allAdjustments.AddRange(goodAdjustments);
+            if (currencyAdjustments != null) allAdjustments.AddRange(currencyAdjustments);
+            return allAdjustments;
         }
 
         /// <summary>

@@ -376,7 +376,7 @@ namespace Economy
 			string totalPriceAmount = DictionaryUtils.OptString (eventXData, JsonFields.TOTAL_PRICE_AMOUNT, null);
 			string locale = DictionaryUtils.OptString (eventXData, JsonFields.LOCALE, null);
 			string localizedTotalPriceAmount = DictionaryUtils.OptString (eventXData, JsonFields.TOTAL_LOCALIZED_PRICE_AMOUNT, null);
-			string localizedTotalPriceCurrencyCode = DictionaryUtils.OptString (eventXData, JsonFields.LOCALIZED_UNIT_PRICE_CURRENCY, null);
+			string localizedUnitPriceCurrencyCode = DictionaryUtils.OptString (eventXData, JsonFields.LOCALIZED_UNIT_PRICE_CURRENCY, null);
 			string receiptData = DictionaryUtils.OptString (eventXData, JsonFields.RECEIPT_DATA, null);
 			// The creation time is kept so a rebuilt event does not take the current time.
 			DateTime creationTime = DateUtils.DateFromISO8601( DictionaryUtils.GetString(dictionary, SerializingConstants.EVENT_CREATION_TIME) );
@@ -419,7 +419,7 @@ namespace Economy
 			// read from it. Screen response is not restored.
 			return new PurchaseTrackingEvent(purchaseId, eventType, eventIdentifier, eventXData, itemCode, itemVariant, itemSku, timestamp, errors,
 				                         storefrontId, count, quantity, occurredFirst, occurredLast, totalPriceAmount, locale,
-				localizedTotalPriceAmount, localizedTotalPriceCurrencyCode, receiptData, adjustments, creationTime, null);
+				localizedTotalPriceAmount, localizedUnitPriceCurrencyCode, receiptData, adjustments, creationTime, null);
 		}
 
 		private static string RemoveNonAlphaNumeric(string s) {
@@ -460,25 +460,25 @@ namespace Economy
 		/// </summary>
 		public bool mergeEvents(PurchaseTrackingEvent other)
 		{
-			Dictionary<string, int> errors1 = this.Errors;
-			Dictionary<string, int> errors2 = other.Errors;
-			if (errors1 == null) { errors1 = new Dictionary<string, int>(); }
-			if (errors2 == null) { errors2 = new Dictionary<string, int>(); }
+			Dictionary<string, int> ownErrors = this.Errors;
+			Dictionary<string, int> otherErrors = other.Errors;
+			if (ownErrors == null) { ownErrors = new Dictionary<string, int>(); }
+			if (otherErrors == null) { otherErrors = new Dictionary<string, int>(); }
 			Dictionary<string, int> combinedErrors = new Dictionary<string, int>();
 
 
-			foreach (KeyValuePair<string, int> pair in errors1) {
-				int error = errors1[pair.Key];
-				if(errors2.ContainsKey(pair.Key)) {
-					error += errors2[pair.Key];
+			foreach (KeyValuePair<string, int> pair in ownErrors) {
+				int errorCount = ownErrors[pair.Key];
+				if(otherErrors.ContainsKey(pair.Key)) {
+					errorCount += otherErrors[pair.Key];
 					// This removes keys from the other event's own tally dictionary, so the other
 					// event is changed too.
-					errors2.Remove(pair.Key);
+					otherErrors.Remove(pair.Key);
 				}
-				combinedErrors[pair.Key] = error;
+				combinedErrors[pair.Key] = errorCount;
 
 			}
-			foreach (KeyValuePair<string, int> pair in errors2) {
+			foreach (KeyValuePair<string, int> pair in otherErrors) {
 				combinedErrors[pair.Key] = pair.Value;	
 			}
 

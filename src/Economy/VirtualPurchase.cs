@@ -88,8 +88,7 @@ namespace Economy
 			{
 				return null;
 			}
-			VirtualPurchase purchase = new VirtualPurchase(DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_SKU), DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_CODE), DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_VARIANT_CODE), DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_NAME), DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_DESCRIPTION), DictionaryUtils.GetInt(dictionary, SerializingConstants.QUANTITY), DateUtils.DateFromISO8601(DictionaryUtils.GetString(dictionary, SerializingConstants.TIMESTAMP)), DictionaryUtils.GetString(dictionary, SerializingConstants.TRANSACTION_IDENTIFIER), DictionaryUtils.GetDictionary(dictionary, SerializingConstants.ITEM_XDATA), DictionaryUtils.GetBool(dictionary, SerializingConstants.RESTORE), Price.FromDictionary(DictionaryUtils.GetDictionary(dictionary, SerializingConstants.ITEM_PRICE)));
-			return purchase;
+			return new VirtualPurchase(DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_SKU), DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_CODE), DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_VARIANT_CODE), DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_NAME), DictionaryUtils.GetString(dictionary, SerializingConstants.ITEM_DESCRIPTION), DictionaryUtils.GetInt(dictionary, SerializingConstants.QUANTITY), DateUtils.DateFromISO8601(DictionaryUtils.GetString(dictionary, SerializingConstants.TIMESTAMP)), DictionaryUtils.GetString(dictionary, SerializingConstants.TRANSACTION_IDENTIFIER), DictionaryUtils.GetDictionary(dictionary, SerializingConstants.ITEM_XDATA), DictionaryUtils.GetBool(dictionary, SerializingConstants.RESTORE), Price.FromDictionary(DictionaryUtils.GetDictionary(dictionary, SerializingConstants.ITEM_PRICE)));
 		}
 	}
 }
