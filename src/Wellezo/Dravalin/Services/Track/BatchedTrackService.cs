@@ -849,13 +849,13 @@ namespace Wellezo.Dravalin.Services.Track
                         floodWindow.Enqueue(new FloodWindowItem(max - floodWindowCount, System.DateTime.UtcNow));
                     }
 
-                    int returnValue = floodWindowCount + count - max;
+                    int overflow = floodWindowCount + count - max;
 
                     // Pins the running total at the cap. This matches the sum of the queued items
                     // after the partial item above.
                     floodWindowCount = max;
 
-                    return returnValue;
+                    return overflow;
                 }
             }
 
