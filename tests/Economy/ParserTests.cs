@@ -35,12 +35,12 @@ namespace UnitySdk.Tests.Economy
 
 		private static Dictionary<string, object> D(params object[] keysAndValues)
 		{
-			Dictionary<string, object> d = new Dictionary<string, object>();
+			Dictionary<string, object> dictionary = new Dictionary<string, object>();
 			for (int i = 0; i < keysAndValues.Length; i += 2)
 			{
-				d[(string)keysAndValues[i]] = keysAndValues[i + 1];
+				dictionary[(string)keysAndValues[i]] = keysAndValues[i + 1];
 			}
-			return d;
+			return dictionary;
 		}
 
 		private static List<object> L(params object[] values)

@@ -21,8 +21,8 @@ namespace UnitySdk.Tests.Iap
 		[Fact]
 		public void PurchaseRequestForItemHasFreshIdMetadataTimeoutAndEqualityById()
 		{
-			var cp = new CatalogProduct {Id = "gems", GameSkuId = 7, Tags = new List<string>(), Metadata = new Dictionary<string, object>()};
-			var item = new PurchasableItem(cp, Product(0.99m, "USD"));
+			var catalogProduct = new CatalogProduct {Id = "gems", GameSkuId = 7, Tags = new List<string>(), Metadata = new Dictionary<string, object>()};
+			var item = new PurchasableItem(catalogProduct, Product(0.99m, "USD"));
 			var meta = new Dictionary<string, object> {{"source", "shop"}};
 
 			var plain = PurchaseRequest.CreateRequest(item);
